@@ -38,6 +38,7 @@ namespace RalbeRa.Standard.EdmIntegration.AdapterFactory
         /// <summary>
         /// Список настроек адаптеров ЭДО
         /// </summary>
+        [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
         public List<IEdmAdapterOptions> EdmAdapterOptionsList { get; set; } = new List<IEdmAdapterOptions>();
 
         /// <summary>

@@ -47,7 +47,8 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             { DhGatewayDocumentType.POWER_OF_ATTORNEY_STATUS, DataModel.DocumentType.POWER_OF_ATTORNEY_STATUS },
             { DhGatewayDocumentType.SIGNATURE, DataModel.DocumentType.SIGNATURE },
             { DhGatewayDocumentType.CORRECTION_REQUEST, DataModel.DocumentType.CORRECTION_REQUEST },
-            { DhGatewayDocumentType.INVITATION_DOCUMENT, DataModel.DocumentType.INVITATION_DOCUMENT }
+            { DhGatewayDocumentType.INVITATION_DOCUMENT, DataModel.DocumentType.INVITATION_DOCUMENT },
+            { DhGatewayDocumentType.OTHER, DataModel.DocumentType.OTHER }
         };
 
         /// <summary>

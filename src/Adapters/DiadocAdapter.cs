@@ -501,7 +501,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 }
 
                 // The next page starts after the last counterparty of this page.
-                afterIndexKey = "&afterIndexKey=" + extCounterparties.Counteragents.Last().IndexKey;
+                afterIndexKey = "&afterIndexKey=" + extCounterparties.Counteragents.LastOrDefault()?.IndexKey;
 
             } while (extCounterparties.Counteragents.ToList().Count == 100);
 
@@ -918,7 +918,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                             attachment.Metadata.Add(new ExtMetadata
                             {
                                 Key = "DocumentDate",
-                                Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy hh:mm:ss")
+                                Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy HH:mm:ss")
                             });
                         }
                         if (!string.IsNullOrEmpty(document.AdditionalAttributes?.DocumentNumber))
@@ -939,7 +939,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                                 attachment.Metadata.Add(new ExtMetadata
                                 {
                                     Key = "DocumentDate",
-                                    Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy hh:mm:ss")
+                                    Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy HH:mm:ss")
                                 });
                             }
                             if (!string.IsNullOrEmpty(document.AdditionalAttributes?.DocumentNumber))
@@ -987,7 +987,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                                 attachment.Metadata.Add(new ExtMetadata
                                 {
                                     Key = "ContractDocumentDate",
-                                    Value = document.AdditionalAttributes.ContractDate?.ToString("dd.MM.yyyy hh:mm:ss")
+                                    Value = document.AdditionalAttributes.ContractDate?.ToString("dd.MM.yyyy HH:mm:ss")
                                 });
                             }
                         }
@@ -998,7 +998,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                                 attachment.Metadata.Add(new ExtMetadata
                                 {
                                     Key = "DocumentDate",
-                                    Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy hh:mm:ss")
+                                    Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy HH:mm:ss")
                                 });
                             }
                             if (!string.IsNullOrEmpty(document.AdditionalAttributes?.DocumentNumber))
@@ -1044,7 +1044,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                                 attachment.Metadata.Add(new ExtMetadata
                                 {
                                     Key = "DocumentDate",
-                                    Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy hh:mm:ss")
+                                    Value = document.AdditionalAttributes.DocumentDate?.ToString("dd.MM.yyyy HH:mm:ss")
                                 });
                             }
                             if (!string.IsNullOrEmpty(document.AdditionalAttributes?.DocumentNumber))
@@ -1215,7 +1215,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
             // A clarification type other than the two handled here adds nothing to the patch,
             // which is then sent empty.
-            if (clarificationType == ClarificationType.CLARIFICATION_REJECT)
+            if (clarificationType == ClarificationType.REJECTION)
             {
                 var attachment = new ExtXmlSignatureRejectionAttachment()
                 {
@@ -1600,7 +1600,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
                         req.Content = new StringContent(serializedReqBody, Encoding.UTF8, "application/json");
                     }
-                    else if (clarificationType == ClarificationType.CLARIFICATION_REJECT)
+                    else if (clarificationType == ClarificationType.REJECTION)
                     {
                         req.RequestUri = new Uri(options.ApiUrl + "/V2/GenerateSignatureRejectionXml?boxId=" + options.BoxId);
 
@@ -1648,7 +1648,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
                     req.Content = new StringContent(serializedReqBody, Encoding.UTF8, "application/json");
                 }
-                else if (clarificationType == ClarificationType.CLARIFICATION_REJECT)
+                else if (clarificationType == ClarificationType.REJECTION)
                 {
                     req.RequestUri = new Uri($"{options.ApiUrl}/GenerateSignatureRejectionXml?" +
                     $"boxId={options.BoxId}&messageId={messageId}&attachmentId={documentId}");
@@ -2285,11 +2285,11 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         {
             var resultMessage = new Message() { MessageId = extEvent.MessageId ?? "", EventId = extEvent.EventId };
 
-            // An event with a message takes everything from it, including a new id, and the event
-            // id given above is lost.
+            // An event with a message takes everything from it and keeps the id of its event.
             if (extEvent.Message != null)
             {
                 resultMessage = ParseMessage(extEvent.Message);
+                resultMessage.EventId = extEvent.EventId;
             }
 
             // For a patch event the documents come from the patch entities and replace any
@@ -2377,10 +2377,10 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 SumVat = metadataItems.FirstOrDefault(mi => mi.Key == "TotalVat")?.Value == null ? null : decimal.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "TotalVat")?.Value, CultureInfo.InvariantCulture),
                 SumDoc = totalSum,
                 DocumentNumber = metadataItems.FirstOrDefault(mi => mi.Key == "DocumentNumber")?.Value,
-                DocumentDate = metadataItems.FirstOrDefault(mi => mi.Key == "DocumentDate")?.Value == null ? null : DateTime.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "DocumentDate")?.Value),
+                DocumentDate = metadataItems.FirstOrDefault(mi => mi.Key == "DocumentDate")?.Value == null ? null : DateTime.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "DocumentDate")?.Value, CultureInfo.GetCultureInfo("ru-RU")),
                 ContractNumber = metadataItems.FirstOrDefault(mi => mi.Key == "ContractDocumentNumber")?.Value,
                 ContractType = metadataItems.FirstOrDefault(mi => mi.Key == "ContractType")?.Value,
-                ContractDate = metadataItems.FirstOrDefault(mi => mi.Key == "ContractDocumentDate")?.Value == null ? null : DateTime.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "ContractDocumentDate")?.Value),
+                ContractDate = metadataItems.FirstOrDefault(mi => mi.Key == "ContractDocumentDate")?.Value == null ? null : DateTime.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "ContractDocumentDate")?.Value, CultureInfo.GetCultureInfo("ru-RU")),
                 Grounds = metadataItems.FirstOrDefault(mi => mi.Key == "Grounds")?.Value,
                 CurrencyCode = metadataItems.FirstOrDefault(mi => mi.Key == "CurrencyCode")?.Value == null ? null : int.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "CurrencyCode")?.Value)
             };

@@ -285,6 +285,97 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         public List<ExtEditingPatch> EditingPatches { get; set; } = new();
     }
 
+    // ReceiptAttachment
+    internal class ExtReceiptAttachment
+    {
+        public string ParentEntityId { get; set; }
+        public ExtSignedContent SignedContent { get; set; }
+    }
+
+    // CorrectionRequestAttachment
+    internal class ExtCorrectionRequestAttachment
+    {
+        public string ParentEntityId { get; set; }
+        public ExtSignedContent SignedContent { get; set; }
+    }
+
+    // RecipientTitleAttachment
+    internal class ExtRecipientTitleAttachment
+    {
+        public string ParentEntityId { get; set; }
+        public ExtSignedContent SignedContent { get; set; }
+    }
+
+    // RevocationRequestAttachment
+    internal class ExtRevocationRequestAttachment
+    {
+        public string ParentEntityId { get; set; }
+        public ExtSignedContent SignedContent { get; set; }
+    }
+
+    // XmlSignatureRejectionAttachment
+    internal class ExtXmlSignatureRejectionAttachment
+    {
+        public string ParentEntityId { get; set; }
+        public ExtSignedContent SignedContent { get; set; }
+    }
+
+    // RequestedSignatureRejection
+    internal class ExtRequestedSignatureRejection
+    {
+    }
+
+    // ResolutionAttachment
+    internal class ExtResolutionAttachment
+    {
+    }
+
+    // ResolutionRequestAttachment
+    internal class ExtResolutionRequestAttachment
+    {
+    }
+
+    // ResolutionRequestCancellationAttachment
+    internal class ExtResolutionRequestCancellationAttachment
+    {
+    }
+
+    // ResolutionRequestDenialAttachment
+    internal class ExtResolutionRequestDenialAttachment
+    {
+    }
+
+    // ResolutionRouteAssignment
+    internal class ExtResolutionRouteAssignment
+    {
+    }
+
+    // SignatureVerification
+    internal class ExtSignatureVerification
+    {
+    }
+
+    // ResolutionRouteRemoval
+    internal class ExtResolutionRouteRemoval
+    {
+    }
+
+    // EditingPatch
+    internal class ExtEditingPatch
+    {
+    }
+
+    // SignerDetails
+    internal class ExtSignerDetails
+    {
+        public string Surname { get; set; }
+        public string FirstName { get; set; }
+        public string Patronymic { get; set; }
+        public string JobTitle { get; set; }
+        public string Inn { get; set; }
+        public string SoleProprietorRegistrationCertificate { get; set; }
+    }
+
     // ResolutionRequestInfo
     internal class ExtResolutionRequestInfo
     {

@@ -27,6 +27,52 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         REJECTED = 4
     }
 
+    /// <summary>
+    /// Operator attachment types, parsed by name from AttachmentType and DocumentType strings.
+    /// </summary>
+    internal enum ExtAttachmentType
+    {
+        UnknownAttachmentType,
+        Nonformalized,
+        XmlTorg12,
+        XmlTorg12BuyerTitle,
+        Torg12,
+        Torg13,
+        UniversalCorrectionDocument,
+        UniversalCorrectionDocumentBuyerTitle,
+        UniversalCorrectionDocumentRevision,
+        UniversalTransferDocument,
+        UniversalTransferDocumentBuyerTitle,
+        UniversalTransferDocumentRevision,
+        XmlAcceptanceCertificate,
+        XmlAcceptanceCertificateBuyerTitle,
+        AcceptanceCertificate,
+        ReconciliationAct,
+        Invoice,
+        InvoiceRevision,
+        InvoiceCorrection,
+        InvoiceCorrectionRevision,
+        Contract,
+        SupplementaryAgreement,
+        ProformaInvoice,
+        PriceList,
+        PriceListAgreement,
+        CertificateRegistry,
+        ServiceDetails,
+        Receipt,
+        InvoiceConfirmation,
+        SignatureRequestRejection,
+        SignatureVerificationReport,
+        AttachmentComment,
+        RevocationRequest,
+        XmlSignatureRejection,
+        DeliveryFailureNotification,
+        PowerOfAttorney,
+        PowerOfAttorneyStatus,
+        InvoiceCorrectionRequest,
+        TrustConnectionRequest,
+    }
+
     internal enum ExtCustomDataPatchOperation
     {
         Set = 0,

@@ -6,7 +6,7 @@ namespace RalbeRa.Standard.EdmIntegration.DataModel
     public enum DocumentType
     {
         /// <summary>
-        /// Mirrors DhGatewayDocumentType member for member, 0 to 39. Zero is UNKNOWN_TYPE, so an
+        /// Mirrors DhGatewayDocumentType member for member, 0 to 40. Zero is UNKNOWN_TYPE, so an
         /// unset value reads as unknown. A new type must be added to both enums with the same
         /// number.
         /// </summary>
@@ -49,6 +49,7 @@ namespace RalbeRa.Standard.EdmIntegration.DataModel
         SIGNATURE_VERIFICATION_REPORT = 36,
         DELIVERY_FAILURE_NOTIFICATION = 37,
         POWER_OF_ATTORNEY = 38,
-        POWER_OF_ATTORNEY_STATUS = 39
+        POWER_OF_ATTORNEY_STATUS = 39,
+        OTHER = 40
     }
 }

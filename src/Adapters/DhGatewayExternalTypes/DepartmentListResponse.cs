@@ -23,6 +23,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters.DhGatewayExternalTypes
 
     internal sealed class DepartmentResponseSystem
     {
+        public string departmentId { get; set; }
         public string parentId { get; set; }
         public bool? routingKpp { get; set; }
     }

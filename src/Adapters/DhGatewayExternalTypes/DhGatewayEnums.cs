@@ -36,7 +36,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters.DhGatewayExternalTypes
     }
 
     /// <summary>
-    /// Names and values match DocumentType 0–39, so a cast by value maps to the member of the same
+    /// Names and values match DocumentType 0–40, so a cast by value maps to the member of the same
     /// name.
     /// </summary>
     internal enum DhGatewayDocumentType
@@ -80,6 +80,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters.DhGatewayExternalTypes
         SIGNATURE_VERIFICATION_REPORT = 36,
         DELIVERY_FAILURE_NOTIFICATION = 37,
         POWER_OF_ATTORNEY = 38,
-        POWER_OF_ATTORNEY_STATUS = 39
+        POWER_OF_ATTORNEY_STATUS = 39,
+        OTHER = 40
     }
 }

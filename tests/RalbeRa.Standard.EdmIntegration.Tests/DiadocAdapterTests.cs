@@ -1,0 +1,260 @@
+using System.IO.Compression;
+using RalbeRa.Standard.EdmIntegration.AdapterFactory;
+using RalbeRa.Standard.EdmIntegration.DataModel;
+using RalbeRa.Standard.EdmIntegration.Interfaces;
+using Xunit;
+
+namespace RalbeRa.Standard.EdmIntegration.Tests
+{
+    public sealed class DiadocAdapterTests : IAsyncLifetime
+    {
+        private Stand stand;
+        private AbstractEdmAdapter adapter;
+
+        public Task InitializeAsync()
+        {
+            stand = Stand.Diadoc();
+            adapter = Stand.FromFactory(Stand.DiadocOptions(stand.Url), EdmAdapters.DIADOC);
+            return Task.CompletedTask;
+        }
+
+        public async Task DisposeAsync() => await stand.DisposeAsync();
+
+        private AbstractEdmAdapter Recipient() =>
+            Stand.FromFactory(Stand.DiadocOptions(stand.Url, "buh@lyutik.example", "lyutik-pass", "box-lyutik@diadoc.local"), EdmAdapters.DIADOC);
+
+        private MessageSendingResponse Send(params Document[] documents) => adapter.SendMessage(new Message
+        {
+            Counterparty = adapter.GetCounterparties(CounterpartyStatus.ACTIVE).Single(),
+            Documents = documents.ToList()
+        });
+
+        private (string messageId, string documentId) SendOne(DocumentType type = DocumentType.UPD_820)
+        {
+            var sent = Send(Stand.Doc(type, "<Файл>УПД</Файл>", "upd-1"));
+            return (sent.MessageId, sent.Documents.Single().DocumentId);
+        }
+
+        [Fact]
+        public void SignsInAndRenewsToken()
+        {
+            var first = adapter.AuthToken;
+            var token = adapter.GetAuthToken();
+            Assert.False(string.IsNullOrEmpty(token));
+            Assert.NotEqual(first, token);
+            Assert.True(adapter.InitCore());
+        }
+
+        [Fact]
+        public void WrongPasswordStopsTheFactory()
+        {
+            var error = Assert.ThrowsAny<Exception>(() => Stand.FromFactory(Stand.DiadocOptions(stand.Url, password: "wrong"), EdmAdapters.DIADOC));
+            Assert.Contains("Unauthorized", error.Message);
+        }
+
+        [Fact]
+        public void MessagesKeepTheirEventIdsAndPageByCount()
+        {
+            var ids = Enumerable.Range(1, 3).Select(i => Send(Stand.Doc(DocumentType.NONFORMALIZED, "письмо " + i, "n" + i)).MessageId).ToList();
+
+            var first = adapter.GetMessages(null, 2);
+            Assert.Equal(ids.Take(2), first.MessageList.Select(m => m.MessageId));
+            Assert.All(first.MessageList, m => Assert.False(string.IsNullOrEmpty(m.EventId)));
+
+            var rest = adapter.GetMessages(first.MessageList.Last().EventId, 2);
+            Assert.Equal(ids[2], rest.MessageList.Single().MessageId);
+            Assert.Equal(rest.MessageList.Single().EventId, adapter.GetLastEventId());
+
+            var inbox = Recipient().GetMessages("", 10).MessageList;
+            Assert.Equal(ids, inbox.Select(m => m.MessageId));
+            Assert.Equal("7701000001", inbox[0].Counterparty.Business.Inn.ToString());
+            Assert.Equal(DocumentDirection.INBOUND, inbox[0].Documents[0].DocumentDirection);
+        }
+
+        [Fact]
+        public void EmptyBoxHasNoLastEvent()
+        {
+            Assert.ThrowsAny<Exception>(() => adapter.GetLastEventId());
+        }
+
+        [Fact]
+        public void SendsFormalAndNonFormalDocumentsWithMetadata()
+        {
+            var act = Stand.Doc(DocumentType.ACT_NONFORM, "акт", "act-7");
+            act.AdditionalAttributes = new AdditionalAttributes { DocumentNumber = "7", DocumentDate = new DateTime(2026, 3, 15), SumDoc = 1200.5m, SumVat = 200.08m };
+            var contract = Stand.Doc(DocumentType.CONTRACT_NONFORM, "договор", "contract-1");
+            contract.AdditionalAttributes = new AdditionalAttributes { SumDoc = 5000m, ContractType = "Поставка" };
+
+            var sent = Send(Stand.Doc(DocumentType.UPD_820, "<УПД/>", "upd-1"), act, contract);
+
+            Assert.Equal(new[] { "upd-1", "act-7", "contract-1" }, sent.Documents.Select(d => d.CustomId));
+            var message = adapter.GetMessage(sent.MessageId);
+            Assert.Equal("box-lyutik@diadoc.local", message.Counterparty.System.BoxId);
+            var readAct = adapter.GetDocument(sent.MessageId, sent.Documents[1].DocumentId);
+            Assert.Equal(DocumentType.ACT_NONFORM, readAct.DocumentType);
+            Assert.Equal("act-7.xml", readAct.FileName);
+            Assert.Equal(DocumentStatus.SIGN_REQUIRED, readAct.DocumentStatus);
+            Assert.Equal(DocumentDirection.OUTBOUND, readAct.DocumentDirection);
+            Assert.Equal(1200.5m, readAct.AdditionalAttributes.SumDoc);
+            Assert.Equal(200.08m, readAct.AdditionalAttributes.SumVat);
+            Assert.Equal(new DateTime(2026, 3, 15), readAct.AdditionalAttributes.DocumentDate);
+            Assert.Equal(5000m, adapter.GetDocument(sent.MessageId, sent.Documents[2].DocumentId).AdditionalAttributes.SumDoc);
+            Assert.Contains(message.Documents, d => d.DocumentType == DocumentType.OTHER && d.ParentDocumentId == sent.Documents[0].DocumentId);
+        }
+
+        [Fact]
+        public void RefusesMessagesWithoutDocumentsOrWithUnsupportedTypes()
+        {
+            Assert.ThrowsAny<Exception>(() => Send());
+            Assert.ThrowsAny<Exception>(() => Send(Stand.Doc(DocumentType.RECEIPT, "квитанция", "r")));
+            Assert.ThrowsAny<Exception>(() => adapter.SendMessage(new Message { Documents = new List<Document> { Stand.Doc(DocumentType.UPD_820, "x") } }));
+        }
+
+        [Fact]
+        public void ReadsContentPrintformAndZip()
+        {
+            var (messageId, documentId) = SendOne();
+
+            Assert.Equal("<Файл>УПД</Файл>", Stand.Text(adapter.GetDocumentContent(messageId, documentId)));
+            Assert.Contains(documentId, Stand.Text(adapter.GetPrintform(messageId, documentId)));
+            using var zip = new ZipArchive(adapter.GetEdmZip(messageId, documentId));
+            Assert.Equal("<Файл>УПД</Файл>", new StreamReader(zip.Entries[0].Open()).ReadToEnd());
+            Assert.EndsWith(".sig", zip.Entries[1].Name);
+            Assert.ThrowsAny<Exception>(() => adapter.GetDocumentContent(messageId, "unknown"));
+        }
+
+        [Fact]
+        public void AcceptanceSignsTheDocument()
+        {
+            var (messageId, documentId) = SendOne();
+            var recipient = Recipient();
+
+            recipient.SendAcceptance(messageId, documentId, Convert.ToBase64String("подпись"u8.ToArray()));
+
+            Assert.Equal(DocumentStatus.PROCESSED, recipient.GetDocument(messageId, documentId).DocumentStatus);
+            var patch = adapter.GetMessages(adapter.GetMessages("", 1).MessageList[0].EventId, 5).MessageList.Single();
+            Assert.Equal(DocumentType.OTHER, patch.Documents.Single().DocumentType);
+        }
+
+        [Fact]
+        public void ReceiptClarificationRevocationAndTitleAreGeneratedAndSent()
+        {
+            var (messageId, documentId) = SendOne();
+            var recipient = Recipient();
+            string signature = Convert.ToBase64String("подпись"u8.ToArray());
+
+            var receipt = recipient.CreateReceipt(messageId, documentId, Stand.Person());
+            Assert.Contains("Иванов", Stand.Text(receipt));
+            recipient.SendReceipt(messageId, documentId, Stand.Base64(receipt), signature);
+
+            var correction = recipient.CreateClarification(messageId, documentId, "Неверная сумма", Stand.Person());
+            Assert.Contains("Неверная сумма", Stand.Text(correction));
+            recipient.SendClarification(messageId, documentId, Stand.Base64(correction), signature);
+
+            var revocation = adapter.CreateRevocation(messageId, documentId, "Ошибка в документе", Stand.Person());
+            Assert.Contains("Ошибка в документе", Stand.Text(revocation));
+            adapter.SendRevocation(messageId, documentId, Stand.Base64(revocation), signature);
+
+            var title = recipient.CreateTitle(messageId, documentId, "Товар принят", Stand.Person());
+            Assert.Contains("UniversalTransferDocumentBuyerTitle", Stand.Text(title));
+            Assert.Contains("Товар принят", Stand.Text(title));
+            recipient.SendTitle(messageId, documentId, Stand.Base64(title), signature);
+
+            var documents = adapter.GetMessage(messageId).Documents;
+            foreach (var type in new[] { DocumentType.RECEIPT, DocumentType.CORRECTION_REQUEST, DocumentType.REVOCATION_REQUEST, DocumentType.UPD_820_BUYER_TITLE })
+            {
+                Assert.Contains(documents, d => d.DocumentType == type && d.ParentDocumentId == documentId);
+            }
+            Assert.Equal(DocumentStatus.PROCESSED, documents.First(d => d.DocumentId == documentId).DocumentStatus);
+        }
+
+        [Fact]
+        public void RejectionWithCertificateSignerChangesStatus()
+        {
+            var (messageId, documentId) = SendOne();
+            var recipient = Recipient();
+
+            var rejection = recipient.CreateClarification(messageId, documentId, "Отказ", Stand.WithCertificate(), ClarificationType.REJECTION);
+            var xml = Stand.Text(rejection);
+            Assert.Contains("SignatureRejection", xml);
+            Assert.Contains("A1B2C3D4", xml);
+            Assert.DoesNotContain("<Position", xml);
+            recipient.SendClarification(messageId, documentId, Stand.Base64(rejection), Convert.ToBase64String("s"u8.ToArray()), ClarificationType.REJECTION);
+
+            var documents = recipient.GetMessage(messageId).Documents;
+            Assert.Contains(documents, d => d.DocumentType == DocumentType.XML_SIGNATURE_REJECTION);
+            Assert.Equal(DocumentStatus.UNKNOWN_STATUS, documents.First(d => d.DocumentId == documentId).DocumentStatus);
+        }
+
+        [Fact]
+        public void ReceiptAndRevocationWithCertificateCarryIt()
+        {
+            var (messageId, documentId) = SendOne();
+
+            Assert.Contains("A1B2C3D4", Stand.Text(adapter.CreateReceipt(messageId, documentId, Stand.WithCertificate())));
+            Assert.Contains("A1B2C3D4", Stand.Text(adapter.CreateRevocation(messageId, documentId, "Аннулировать", Stand.WithCertificate())));
+            Assert.Contains("Отказ", Stand.Text(adapter.CreateClarification(messageId, documentId, "Отказ", Stand.Person(), ClarificationType.REJECTION)));
+        }
+
+        [Fact]
+        public void CorrectionDocumentGetsItsOwnTitleAndNonFormalNone()
+        {
+            var ucd = SendOne(DocumentType.UCD_820);
+            var title = Stand.Text(Recipient().CreateTitle(ucd.messageId, ucd.documentId, "Согласовано", Stand.Person()));
+            Assert.Contains("UniversalCorrectionDocumentBuyerTitle", title);
+            Assert.Contains(ucd.documentId, title);
+
+            var nonformal = SendOne(DocumentType.NONFORMALIZED);
+            Assert.ThrowsAny<Exception>(() => adapter.CreateTitle(nonformal.messageId, nonformal.documentId, "x", Stand.Person()));
+        }
+
+        [Fact]
+        public void EditPacketJoinsMessagesIntoOnePacket()
+        {
+            var first = SendOne();
+            var second = SendOne(DocumentType.NONFORMALIZED);
+            Assert.Equal(new[] { first.messageId }, adapter.GetPacket(first.messageId));
+
+            adapter.EditPacket(new EditPacketRequest
+            {
+                MessageId = first.messageId,
+                DocumentId = first.documentId,
+                AddDocuments = { new DocumentEditPacketRequest { MessageId = second.messageId, DocumentId = second.documentId } }
+            });
+
+            Assert.Equal(new HashSet<string> { first.messageId, second.messageId }, adapter.GetPacket(second.messageId));
+        }
+
+        [Fact]
+        public void CounterpartiesAllAndByStatus()
+        {
+            Assert.Equal(3, adapter.GetCounterparties().Count);
+            Assert.Equal("7702000002", adapter.GetCounterparties(CounterpartyStatus.ACTIVE).Single().Business.Inn.ToString());
+            Assert.Equal("box-romashka-north@diadoc.local", adapter.GetCounterparties(CounterpartyStatus.REJECTED).Single().System.BoxId);
+            Assert.Empty(adapter.GetCounterparties(CounterpartyStatus.INVITED_BY_ME));
+        }
+
+        [Fact]
+        public void CounterpartyAndOrganizationsByInnKpp()
+        {
+            Assert.Equal("org-lyutik", adapter.GetCounterparty("2BM-7702000002-770201001000000000002").System.OrgId);
+            Assert.Equal(2, adapter.GetOrganizations("7701000001").Count);
+            Assert.Equal(290101001, adapter.GetOrganizations("7701000001", "290101001").Single().Business.Kpp);
+            Assert.Equal(0, adapter.GetOrganizations("500100000003").Single().Business.Kpp);
+            Assert.ThrowsAny<Exception>(() => adapter.GetOrganizations(""));
+            Assert.ThrowsAny<Exception>(() => adapter.GetCounterparty("2BM-unknown"));
+        }
+
+        [Fact]
+        public void DepartmentsOfOwnAndOtherOrganization()
+        {
+            Assert.Equal(2, adapter.GetDepartments().Count);
+            Assert.Empty(adapter.GetDepartments("org-lyutik"));
+            var store = adapter.GetDepartment("dep-romashka-store");
+            Assert.Equal("dep-romashka-sales", store.ParentId);
+            Assert.Null(store.Kpp);
+            Assert.Equal(770101002, adapter.GetDepartment("dep-romashka-sales", "org-romashka").Kpp);
+            Assert.ThrowsAny<Exception>(() => adapter.GetDepartment("unknown"));
+        }
+    }
+}
