@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
+using Stubs;
 
 namespace DiadocStub
 {
@@ -26,15 +27,9 @@ namespace DiadocStub
             builder.WebHost.UseUrls($"http://127.0.0.1:{int.Parse(args[0])}");
             var app = builder.Build();
             var state = new DiadocState(args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "diadoc-seed.json"));
-            state.Map(app);
+            state.Map(app, "/V3/Authenticate");
             return app;
         }
-    }
-
-    public class HttpError : Exception
-    {
-        public int Status { get; }
-        public HttpError(int status, string message) : base(message) { Status = status; }
     }
 
     internal class User
@@ -66,7 +61,7 @@ namespace DiadocStub
         public List<Entity> Patch;
     }
 
-    internal class DiadocState
+    internal class DiadocState : StubBase<User>
     {
         private const int PageSize = 100;
 
@@ -105,54 +100,39 @@ namespace DiadocStub
             }
         }
 
-        public void Map(WebApplication app)
+        protected override User Authorize(HttpContext ctx)
         {
-            app.Use(async (ctx, next) =>
-            {
-                try
-                {
-                    if (ctx.Request.Path != "/V3/Authenticate")
-                    {
-                        var token = Regex.Match(ctx.Request.Headers.Authorization.ToString(), @"ddauth_token=(\S+)").Groups[1].Value;
-                        lock (this)
-                        {
-                            ctx.Items["user"] = tokens.GetValueOrDefault(token) ?? throw new HttpError(401, "Не указан или неверен авторизационный маркер");
-                        }
-                    }
-                    await next(ctx);
-                }
-                catch (HttpError e)
-                {
-                    ctx.Response.StatusCode = e.Status;
-                    await ctx.Response.WriteAsync(e.Message);
-                }
-            });
+            var token = Regex.Match(ctx.Request.Headers.Authorization.ToString(), @"ddauth_token=(\S+)").Groups[1].Value;
+            return tokens.GetValueOrDefault(token) ?? throw new HttpError(401, "Не указан или неверен авторизационный маркер");
+        }
 
-            app.MapPost("/V3/Authenticate", async ctx => await Authenticate(ctx, await JsonNode.ParseAsync(ctx.Request.Body)).ExecuteAsync(ctx));
-            Get(app, "/GetOrganization", (ctx, q, u) => Json(FindOrganization(q)));
-            Get(app, "/GetOrganizationsByInnKpp", (ctx, q, u) => Json(new JsonObject
+        protected override void MapRoutes()
+        {
+            App.MapPost("/V3/Authenticate", async ctx => await Authenticate(ctx, await JsonNode.ParseAsync(ctx.Request.Body)).ExecuteAsync(ctx));
+            Get("/GetOrganization", (q, u) => Json(FindOrganization(q)));
+            Get("/GetOrganizationsByInnKpp", (q, u) => Json(new JsonObject
             {
                 ["Organizations"] = new JsonArray(organizations.Where(o => o["Inn"].ToString() == q("Inn")
                     && (string.IsNullOrEmpty(q("Kpp")) || o["Kpp"]?.ToString() == q("Kpp"))).Select(o => o.DeepClone()).ToArray())
             }));
-            Get(app, "/V2/GetCounteragents", (ctx, q, u) => Json(GetCounteragents(q, u)));
-            Get(app, "/V2/GetDocumentTypes", (ctx, q, u) => { OwnBox(u, q("boxId")); return Json(GetDocumentTypes()); });
-            Get(app, "/GetContent", (ctx, q, u) => Results.Text(UserDataXsd(q("typeNamedId"), q("function"), q("version"), int.Parse(q("titleIndex"))), "application/xml"));
-            Get(app, "/GetLastEvent", (ctx, q, u) =>
+            Get("/V2/GetCounteragents", (q, u) => Json(GetCounteragents(q, u)));
+            Get("/V2/GetDocumentTypes", (q, u) => { OwnBox(u, q("boxId")); return Json(GetDocumentTypes()); });
+            Get("/GetContent", (q, u) => Results.Text(UserDataXsd(q("typeNamedId"), q("function"), q("version"), int.Parse(q("titleIndex"))), "application/xml"));
+            Get("/GetLastEvent", (q, u) =>
             {
                 var last = BoxEvents(OwnBox(u, q("boxId"))).LastOrDefault();
                 return last == null ? Results.Text("") : Json(RenderEvent(q("boxId"), last));
             });
-            Get(app, "/V7/GetNewEvents", (ctx, q, u) => Json(GetNewEvents(OwnBox(u, q("boxId")), q("afterEventId"), q("limit"))));
-            Get(app, "/V5/GetMessage", (ctx, q, u) => Json(RenderMessage(q("boxId"), FindMessage(u, q("boxId"), q("messageId")))));
-            Get(app, "/V4/GetEntityContent", (ctx, q, u) => Results.Bytes(FindEntity(FindMessage(u, q("boxId"), q("messageId")), q("entityId")).Content));
-            Get(app, "/GeneratePrintForm", (ctx, q, u) => Results.Text(PrintForm(q("boxId"), FindMessage(u, q("boxId"), q("messageId")), q("documentId")), "text/plain", Encoding.UTF8));
-            Get(app, "/GenerateDocumentZip", (ctx, q, u) => Json(new JsonObject { ["ZipFileNameOnShelf"] = DocumentZip(u, FindMessage(u, q("boxId"), q("messageId")), q("documentId")) }));
-            Get(app, "/ShelfDownload", (ctx, q, u) => Results.Bytes(shelf.GetValueOrDefault(ShelfName(u, q("nameOnShelf"))) ?? throw new HttpError(404, "Нет файла на полке")));
-            Post(app, "/ShelfUpload", (ctx, q, u, body) => { ShelfUpload(u, q("nameOnShelf"), int.Parse(q("partIndex")), q("isLastPart") == "1", body); return Results.Ok(); });
-            Post(app, "/V3/PostMessage", (ctx, q, u, body) => Json(PostMessage(u, JsonNode.Parse(body))));
-            Post(app, "/V3/PostMessagePatch", (ctx, q, u, body) => Json(PostMessagePatch(u, JsonNode.Parse(body))));
-            Post(app, "/V3/GetDocflowsByPacketId", (ctx, q, u, body) => Json(GetDocflowsByPacketId(OwnBox(u, q("boxId")), JsonNode.Parse(body))));
+            Get("/V7/GetNewEvents", (q, u) => Json(GetNewEvents(OwnBox(u, q("boxId")), q("afterEventId"), q("limit"))));
+            Get("/V5/GetMessage", (q, u) => Json(RenderMessage(q("boxId"), FindMessage(u, q("boxId"), q("messageId")))));
+            Get("/V4/GetEntityContent", (q, u) => Results.Bytes(FindEntity(FindMessage(u, q("boxId"), q("messageId")), q("entityId")).Content));
+            Get("/GeneratePrintForm", (q, u) => Results.Text(PrintForm(q("boxId"), FindMessage(u, q("boxId"), q("messageId")), q("documentId")), "text/plain", Encoding.UTF8));
+            Get("/GenerateDocumentZip", (q, u) => Json(new JsonObject { ["ZipFileNameOnShelf"] = DocumentZip(u, FindMessage(u, q("boxId"), q("messageId")), q("documentId")) }));
+            Get("/ShelfDownload", (q, u) => Results.Bytes(shelf.GetValueOrDefault(ShelfName(u, q("nameOnShelf"))) ?? throw new HttpError(404, "Нет файла на полке")));
+            Post("/ShelfUpload", (q, u, body) => { ShelfUpload(u, q("nameOnShelf"), int.Parse(q("partIndex")), q("isLastPart") == "1", body); return Results.Ok(); });
+            Post("/V3/PostMessage", (q, u, body) => Json(PostMessage(u, Parse(body))));
+            Post("/V3/PostMessagePatch", (q, u, body) => Json(PostMessagePatch(u, Parse(body))));
+            Post("/V3/GetDocflowsByPacketId", (q, u, body) => Json(GetDocflowsByPacketId(OwnBox(u, q("boxId")), Parse(body))));
 
             // Generated XML: the signer comes from details or a certificate (V1), or from signer XML (V2).
             foreach (var (path, root, textKey) in new[]
@@ -163,9 +143,9 @@ namespace DiadocStub
                 ("V2/GenerateRevocationRequestXml", "RevocationRequest", "Comment"),
             })
             {
-                Post(app, "/" + path, (ctx, q, u, body) =>
+                Post("/" + path, (q, u, body) =>
                 {
-                    var json = JsonNode.Parse(body);
+                    var json = Parse(body);
                     var signer = json["Signer"] ?? json;
                     return Xml(ServiceXml(u, root, q("boxId"), q("messageId"), q("attachmentId"), SignerFromJson(signer), textKey == null ? null : json[textKey]?.ToString()));
                 });
@@ -177,60 +157,15 @@ namespace DiadocStub
                 ("V2/GenerateSignatureRejectionXml", "SignatureRejection"),
             })
             {
-                Post(app, "/" + path, (ctx, q, u, body) =>
+                Post("/" + path, (q, u, body) =>
                 {
-                    var json = JsonNode.Parse(body);
+                    var json = Parse(body);
                     return Xml(ServiceXml(u, root, q("boxId"), json["MessageId"]?.ToString(), json["AttachmentId"]?.ToString(),
                         SignerFromXml(Convert.FromBase64String(json["SignerContent"].ToString())), json["ErrorMessage"]?.ToString()));
                 });
             }
-            Post(app, "/GenerateTitleXml", (ctx, q, u, body) => Xml(TitleXml(u, q, body)));
+            Post("/GenerateTitleXml", (q, u, body) => Xml(TitleXml(u, q, body)));
         }
-
-        #region Routing helpers
-
-        private void Get(WebApplication app, string path, Func<HttpContext, Func<string, string>, User, IResult> handler)
-        {
-            app.MapGet(path, ctx => Handle(ctx, (q, u) => handler(ctx, q, u)));
-        }
-
-        private void Post(WebApplication app, string path, Func<HttpContext, Func<string, string>, User, byte[], IResult> handler)
-        {
-            app.MapPost(path, async ctx =>
-            {
-                using var ms = new MemoryStream();
-                await ctx.Request.Body.CopyToAsync(ms);
-                var body = ms.ToArray();
-                await Handle(ctx, (q, u) => handler(ctx, q, u, body));
-            });
-        }
-
-        private Task Handle(HttpContext ctx, Func<Func<string, string>, User, IResult> handler)
-        {
-            IResult result;
-            lock (this)
-            {
-                try
-                {
-                    result = handler(name => ctx.Request.Query[name].ToString(), (User)ctx.Items["user"]);
-                }
-                catch (HttpError e)
-                {
-                    result = Results.Text(e.Message, statusCode: e.Status);
-                }
-                catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or XmlException or NullReferenceException or InvalidOperationException)
-                {
-                    result = Results.Text("Неверный запрос: " + e.Message, statusCode: 400);
-                }
-            }
-            return result.ExecuteAsync(ctx);
-        }
-
-        private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);
-
-        private static IResult Xml(XDocument doc) => Results.Text(doc.Declaration + doc.ToString(), "application/xml", Encoding.UTF8);
-
-        #endregion
 
         #region Organizations and access
 

@@ -29,6 +29,8 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
 
         public static Stand Diadoc() => new(DiadocStub.Program.Build);
 
+        public static Stand DhGateway() => new(DhGatewayStub.Program.Build);
+
         public ValueTask DisposeAsync() => app.DisposeAsync();
 
         public static DiadocAdapterOptions DiadocOptions(string url, string login = "buh@romashka.example", string password = "romashka-pass", string boxId = "box-romashka@diadoc.local") => new()
@@ -39,6 +41,16 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             Password = password,
             BoxId = boxId,
             EdoParticipantId = "2BM-7701000001-770101001000000000001"
+        };
+
+        public static DhGatewayAdapterOptions DhGatewayOptions(string url, string login = "operator@romashka.example", string password = "romashka-secret", string boxId = "gw-box-romashka") => new()
+        {
+            ApiUrl = url,
+            ApiKey = "local-client",
+            Login = login,
+            Password = password,
+            BoxId = boxId,
+            EdoParticipantId = "2AE-7701000001-770101001"
         };
 
         /// <summary>
