@@ -22,11 +22,25 @@ namespace Stubs
         protected WebApplication App { get; private set; }
 
         /// <summary>
+        /// args[0]: port on 127.0.0.1; args[1] (optional): seed file path, by default the named file
+        /// beside the stand-in.
+        /// </summary>
+        public static WebApplication Build(string[] args, string seedFile, string signInPath, Func<string, StubBase<TUser>> create)
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.Logging.ClearProviders();
+            builder.WebHost.UseUrls($"http://127.0.0.1:{int.Parse(args[0])}");
+            var app = builder.Build();
+            create(args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, seedFile)).Map(app, signInPath);
+            return app;
+        }
+
+        /// <summary>
         /// Returns the signed-in user of the request or throws HttpError 401.
         /// </summary>
         protected abstract TUser Authorize(HttpContext ctx);
 
-        public void Map(WebApplication app, string signInPath)
+        private void Map(WebApplication app, string signInPath)
         {
             App = app;
             app.Use(async (ctx, next) =>

@@ -14,18 +14,8 @@ namespace DhGatewayStub
     {
         public static void Main(string[] args) => Build(args).Run();
 
-        /// <summary>
-        /// args[0]: port; args[1] (optional): seed file path.
-        /// </summary>
-        public static WebApplication Build(string[] args)
-        {
-            var builder = WebApplication.CreateBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.UseUrls($"http://127.0.0.1:{int.Parse(args[0])}");
-            var app = builder.Build();
-            new GatewayState(args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "dhgateway-seed.json")).Map(app, "/api/v1/auth/token");
-            return app;
-        }
+        public static WebApplication Build(string[] args) =>
+            GatewayState.Build(args, "dhgateway-seed.json", "/api/v1/auth/token", seedPath => new GatewayState(seedPath));
     }
 
     internal class User
@@ -36,7 +26,7 @@ namespace DhGatewayStub
     internal class Doc
     {
         public string DocumentId = Guid.NewGuid().ToString(), ParentDocumentId, DocumentType, Status, ReceiptStatus = "UNKNOWN_STATUS";
-        public string CustomId, FileName, Comment, PacketId, FromDepartmentId, ToDepartmentId;
+        public string CustomId, FileName, Comment, PacketId;
         public byte[] Content = Array.Empty<byte>(), Signature;
         public JsonObject Attributes;
         public DateTime Delivered = DateTime.UtcNow;
@@ -276,8 +266,6 @@ namespace DhGatewayStub
             ["documentDirection"] = msg.FromBoxId == msg.ToBoxId ? "INTERNAL" : msg.FromBoxId == boxId ? "OUTBOUND" : "INBOUND",
             ["documentStatus"] = d.Status,
             ["receiptStatus"] = d.ReceiptStatus,
-            ["fromDepartmentId"] = d.FromDepartmentId,
-            ["toDepartmentId"] = d.ToDepartmentId,
             ["customId"] = d.CustomId,
             ["deliveryTimestamp"] = d.Delivered.ToString("o"),
             ["packetId"] = d.PacketId,

@@ -17,19 +17,8 @@ namespace DiadocStub
     {
         public static void Main(string[] args) => Build(args).Run();
 
-        /// <summary>
-        /// args[0]: port; args[1] (optional): seed file path.
-        /// </summary>
-        public static WebApplication Build(string[] args)
-        {
-            var builder = WebApplication.CreateBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.UseUrls($"http://127.0.0.1:{int.Parse(args[0])}");
-            var app = builder.Build();
-            var state = new DiadocState(args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "diadoc-seed.json"));
-            state.Map(app, "/V3/Authenticate");
-            return app;
-        }
+        public static WebApplication Build(string[] args) =>
+            DiadocState.Build(args, "diadoc-seed.json", "/V3/Authenticate", seedPath => new DiadocState(seedPath));
     }
 
     internal class User

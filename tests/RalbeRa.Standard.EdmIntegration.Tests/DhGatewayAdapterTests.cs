@@ -6,46 +6,19 @@ using Xunit;
 
 namespace RalbeRa.Standard.EdmIntegration.Tests
 {
-    public sealed class DhGatewayAdapterTests : IAsyncLifetime
+    public sealed class DhGatewayAdapterTests : AdapterJobTests
     {
         private const string Lyutik = "2AE-7702000002-770201001";
-        private Stand stand;
-        private AbstractEdmAdapter adapter;
 
-        public Task InitializeAsync()
-        {
-            stand = Stand.DhGateway();
-            adapter = Stand.FromFactory(Stand.DhGatewayOptions(stand.Url), EdmAdapters.DHGATEWAY);
-            return Task.CompletedTask;
-        }
+        protected override Stand Start() => Stand.DhGateway();
+        protected override EdmAdapters Kind => EdmAdapters.DHGATEWAY;
+        protected override string BuyerTitleName => "UPD_820_BUYER_TITLE";
 
-        public async Task DisposeAsync() => await stand.DisposeAsync();
+        protected override IEdmAdapterOptions SenderOptions(string password = null) => Stand.DhGatewayOptions(stand.Url, password: password ?? "romashka-secret");
 
-        private AbstractEdmAdapter Recipient() =>
-            Stand.FromFactory(Stand.DhGatewayOptions(stand.Url, "operator@lyutik.example", "lyutik-secret", "gw-box-lyutik"), EdmAdapters.DHGATEWAY);
+        protected override IEdmAdapterOptions RecipientOptions() => Stand.DhGatewayOptions(stand.Url, "operator@lyutik.example", "lyutik-secret", "gw-box-lyutik");
 
-        private MessageSendingResponse Send(params Document[] documents) => adapter.SendMessage(new Message
-        {
-            Counterparty = adapter.GetCounterparty(Lyutik),
-            Documents = documents.ToList()
-        });
-
-        private (string messageId, string documentId) SendOne(DocumentType type = DocumentType.UPD_820)
-        {
-            var sent = Send(Stand.Doc(type, "<Файл>УПД</Файл>", "upd-1"));
-            return (sent.MessageId, sent.Documents.Single().DocumentId);
-        }
-
-        [Fact]
-        public void SignsInAndRenewsToken()
-        {
-            var first = adapter.AuthToken;
-            var token = adapter.GetAuthToken();
-            Assert.False(string.IsNullOrEmpty(token));
-            Assert.NotEqual(first, token);
-            Assert.True(adapter.InitCore());
-            Assert.ThrowsAny<Exception>(() => Stand.FromFactory(Stand.DhGatewayOptions(stand.Url, password: "wrong"), EdmAdapters.DHGATEWAY));
-        }
+        protected override Counterparty RecipientCounterparty() => adapter.GetCounterparty(Lyutik);
 
         [Fact]
         public void MessagesKeepTheirEventIdsAndPageByBatch()
@@ -126,38 +99,6 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             Assert.Equal(DocumentStatus.PROCESSED, adapter.GetDocument(messageId, documentId).DocumentStatus);
             Assert.Contains(adapter.GetMessage(messageId).Documents, d => d.DocumentType == DocumentType.SIGNATURE && d.ParentDocumentId == documentId);
             Assert.ThrowsAny<Exception>(() => recipient.SendAcceptance(messageId, documentId, signature));
-        }
-
-        [Fact]
-        public void ReceiptClarificationRevocationAndTitleAreGeneratedAndSent()
-        {
-            var (messageId, documentId) = SendOne();
-            var recipient = Recipient();
-            string signature = Convert.ToBase64String("подпись"u8.ToArray());
-
-            var receipt = recipient.CreateReceipt(messageId, documentId, Stand.Person());
-            Assert.Contains("Иванов", Stand.Text(receipt));
-            recipient.SendReceipt(messageId, documentId, Stand.Base64(receipt), signature);
-
-            var correction = recipient.CreateClarification(messageId, documentId, "Неверная сумма", Stand.Person());
-            Assert.Contains("Неверная сумма", Stand.Text(correction));
-            recipient.SendClarification(messageId, documentId, Stand.Base64(correction), signature);
-
-            var revocation = adapter.CreateRevocation(messageId, documentId, "Ошибка в документе", Stand.WithCertificate());
-            Assert.Contains("A1B2C3D4", Stand.Text(revocation));
-            adapter.SendRevocation(messageId, documentId, Stand.Base64(revocation), signature);
-
-            var title = recipient.CreateTitle(messageId, documentId, "Товар принят", Stand.Person());
-            Assert.Contains("UPD_820_BUYER_TITLE", Stand.Text(title));
-            Assert.Contains("Товар принят", Stand.Text(title));
-            recipient.SendTitle(messageId, documentId, Stand.Base64(title), signature);
-
-            var documents = adapter.GetMessage(messageId).Documents;
-            foreach (var type in new[] { DocumentType.RECEIPT, DocumentType.CORRECTION_REQUEST, DocumentType.REVOCATION_REQUEST, DocumentType.UPD_820_BUYER_TITLE })
-            {
-                Assert.Contains(documents, d => d.DocumentType == type && d.ParentDocumentId == documentId);
-            }
-            Assert.Equal(DocumentStatus.PROCESSED, documents.First(d => d.DocumentId == documentId).DocumentStatus);
         }
 
         [Fact]

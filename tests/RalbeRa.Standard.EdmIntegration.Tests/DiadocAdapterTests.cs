@@ -6,51 +6,17 @@ using Xunit;
 
 namespace RalbeRa.Standard.EdmIntegration.Tests
 {
-    public sealed class DiadocAdapterTests : IAsyncLifetime
+    public sealed class DiadocAdapterTests : AdapterJobTests
     {
-        private Stand stand;
-        private AbstractEdmAdapter adapter;
+        protected override Stand Start() => Stand.Diadoc();
+        protected override EdmAdapters Kind => EdmAdapters.DIADOC;
+        protected override string BuyerTitleName => "UniversalTransferDocumentBuyerTitle";
 
-        public Task InitializeAsync()
-        {
-            stand = Stand.Diadoc();
-            adapter = Stand.FromFactory(Stand.DiadocOptions(stand.Url), EdmAdapters.DIADOC);
-            return Task.CompletedTask;
-        }
+        protected override IEdmAdapterOptions SenderOptions(string password = null) => Stand.DiadocOptions(stand.Url, password: password ?? "romashka-pass");
 
-        public async Task DisposeAsync() => await stand.DisposeAsync();
+        protected override IEdmAdapterOptions RecipientOptions() => Stand.DiadocOptions(stand.Url, "buh@lyutik.example", "lyutik-pass", "box-lyutik@diadoc.local");
 
-        private AbstractEdmAdapter Recipient() =>
-            Stand.FromFactory(Stand.DiadocOptions(stand.Url, "buh@lyutik.example", "lyutik-pass", "box-lyutik@diadoc.local"), EdmAdapters.DIADOC);
-
-        private MessageSendingResponse Send(params Document[] documents) => adapter.SendMessage(new Message
-        {
-            Counterparty = adapter.GetCounterparties(CounterpartyStatus.ACTIVE).Single(),
-            Documents = documents.ToList()
-        });
-
-        private (string messageId, string documentId) SendOne(DocumentType type = DocumentType.UPD_820)
-        {
-            var sent = Send(Stand.Doc(type, "<Файл>УПД</Файл>", "upd-1"));
-            return (sent.MessageId, sent.Documents.Single().DocumentId);
-        }
-
-        [Fact]
-        public void SignsInAndRenewsToken()
-        {
-            var first = adapter.AuthToken;
-            var token = adapter.GetAuthToken();
-            Assert.False(string.IsNullOrEmpty(token));
-            Assert.NotEqual(first, token);
-            Assert.True(adapter.InitCore());
-        }
-
-        [Fact]
-        public void WrongPasswordStopsTheFactory()
-        {
-            var error = Assert.ThrowsAny<Exception>(() => Stand.FromFactory(Stand.DiadocOptions(stand.Url, password: "wrong"), EdmAdapters.DIADOC));
-            Assert.Contains("Unauthorized", error.Message);
-        }
+        protected override Counterparty RecipientCounterparty() => adapter.GetCounterparties(CounterpartyStatus.ACTIVE).Single();
 
         [Fact]
         public void MessagesKeepTheirEventIdsAndPageByCount()
@@ -134,38 +100,6 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             Assert.Equal(DocumentStatus.PROCESSED, recipient.GetDocument(messageId, documentId).DocumentStatus);
             var patch = adapter.GetMessages(adapter.GetMessages("", 1).MessageList[0].EventId, 5).MessageList.Single();
             Assert.Equal(DocumentType.OTHER, patch.Documents.Single().DocumentType);
-        }
-
-        [Fact]
-        public void ReceiptClarificationRevocationAndTitleAreGeneratedAndSent()
-        {
-            var (messageId, documentId) = SendOne();
-            var recipient = Recipient();
-            string signature = Convert.ToBase64String("подпись"u8.ToArray());
-
-            var receipt = recipient.CreateReceipt(messageId, documentId, Stand.Person());
-            Assert.Contains("Иванов", Stand.Text(receipt));
-            recipient.SendReceipt(messageId, documentId, Stand.Base64(receipt), signature);
-
-            var correction = recipient.CreateClarification(messageId, documentId, "Неверная сумма", Stand.Person());
-            Assert.Contains("Неверная сумма", Stand.Text(correction));
-            recipient.SendClarification(messageId, documentId, Stand.Base64(correction), signature);
-
-            var revocation = adapter.CreateRevocation(messageId, documentId, "Ошибка в документе", Stand.Person());
-            Assert.Contains("Ошибка в документе", Stand.Text(revocation));
-            adapter.SendRevocation(messageId, documentId, Stand.Base64(revocation), signature);
-
-            var title = recipient.CreateTitle(messageId, documentId, "Товар принят", Stand.Person());
-            Assert.Contains("UniversalTransferDocumentBuyerTitle", Stand.Text(title));
-            Assert.Contains("Товар принят", Stand.Text(title));
-            recipient.SendTitle(messageId, documentId, Stand.Base64(title), signature);
-
-            var documents = adapter.GetMessage(messageId).Documents;
-            foreach (var type in new[] { DocumentType.RECEIPT, DocumentType.CORRECTION_REQUEST, DocumentType.REVOCATION_REQUEST, DocumentType.UPD_820_BUYER_TITLE })
-            {
-                Assert.Contains(documents, d => d.DocumentType == type && d.ParentDocumentId == documentId);
-            }
-            Assert.Equal(DocumentStatus.PROCESSED, documents.First(d => d.DocumentId == documentId).DocumentStatus);
         }
 
         [Fact]
