@@ -1,5 +1,6 @@
 // STAND-IN support shared by the local stand-in servers in stubs/: the request lock, token check,
-// routing and error replies. Compiled into each stand-in project.
+// sign-in, routing, zip archives and error replies. Compiled into each stand-in project.
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml;
@@ -20,6 +21,12 @@ namespace Stubs
     internal abstract class StubBase<TUser> where TUser : class
     {
         protected WebApplication App { get; private set; }
+
+        /// <summary>
+        /// Client keys the seed allows; tokens issued at sign-in.
+        /// </summary>
+        protected readonly HashSet<string> ApiClients = new();
+        private readonly Dictionary<string, TUser> tokens = new();
 
         /// <summary>
         /// args[0]: port on 127.0.0.1; args[1] (optional): seed file path, by default the named file
@@ -101,6 +108,37 @@ namespace Stubs
                 }
             }
             return result.ExecuteAsync(ctx);
+        }
+
+        /// <summary>
+        /// Signs in a user whose login and password matched, when the client key is known.
+        /// </summary>
+        protected IResult SignIn(string clientKey, TUser user)
+        {
+            lock (this)
+            {
+                if (!ApiClients.Contains(clientKey)) return Results.Text("Неизвестный ключ клиента", statusCode: 401);
+                if (user == null) return Results.Text("Неверный логин или пароль", statusCode: 401);
+                var token = Guid.NewGuid().ToString("N");
+                tokens[token] = user;
+                return Results.Text(token, "text/plain");
+            }
+        }
+
+        protected TUser UserOfToken(string token) => tokens.GetValueOrDefault(token ?? "");
+
+        protected static byte[] ZipOf(IEnumerable<(string name, byte[] data)> entries)
+        {
+            using var ms = new MemoryStream();
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
+            {
+                foreach (var (name, data) in entries)
+                {
+                    using var s = zip.CreateEntry(name).Open();
+                    s.Write(data);
+                }
+            }
+            return ms.ToArray();
         }
 
         protected static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);

@@ -2,7 +2,6 @@
 // It serves exactly the paths DhGatewayAdapter calls, on 127.0.0.1 at the port given as the first
 // argument. Members (organizations and boxes), departments, users and counteragent relations come
 // from dhgateway-seed.json; messages, documents, events and packets are made by the calls.
-using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -26,7 +25,7 @@ namespace DhGatewayStub
     internal class Doc
     {
         public string DocumentId = Guid.NewGuid().ToString(), ParentDocumentId, DocumentType, Status, ReceiptStatus = "UNKNOWN_STATUS";
-        public string CustomId, FileName, Comment, PacketId;
+        public string CustomId, FileName, PacketId;
         public byte[] Content = Array.Empty<byte>(), Signature;
         public JsonObject Attributes;
         public DateTime Delivered = DateTime.UtcNow;
@@ -66,9 +65,8 @@ namespace DhGatewayStub
         private static readonly string[] CounteragentStatuses = { "UNKNOWN", "ACTIVE", "INVITES_ME", "INVITED_BY_ME", "REJECTED" };
 
         private readonly JsonArray members, counteragents;
-        private readonly HashSet<string> apiClients, documentTypes;
+        private readonly HashSet<string> documentTypes;
         private readonly List<User> users = new();
-        private readonly Dictionary<string, User> tokens = new();
         private readonly Dictionary<string, Msg> messages = new();
         private readonly Dictionary<string, List<Evt>> events = new();
 
@@ -77,7 +75,7 @@ namespace DhGatewayStub
             var seed = JsonNode.Parse(File.ReadAllText(seedPath));
             members = seed["members"].AsArray();
             counteragents = seed["counteragents"].AsArray();
-            apiClients = seed["apiClients"].AsArray().Select(k => k.ToString()).ToHashSet();
+            ApiClients.UnionWith(seed["apiClients"].AsArray().Select(k => k.ToString()));
             documentTypes = seed["documentTypes"].AsArray().Select(k => k.ToString()).ToHashSet();
             foreach (var u in seed["users"].AsArray())
             {
@@ -88,8 +86,8 @@ namespace DhGatewayStub
         protected override User Authorize(HttpContext ctx)
         {
             var header = ctx.Request.Headers.Authorization.ToString();
-            var user = header.StartsWith("Bearer ") ? tokens.GetValueOrDefault(header[7..]) : null;
-            if (user == null || !apiClients.Contains(ctx.Request.Headers["X-Client-Key"].ToString()))
+            var user = header.StartsWith("Bearer ") ? UserOfToken(header[7..]) : null;
+            if (user == null || !ApiClients.Contains(ctx.Request.Headers["X-Client-Key"].ToString()))
             {
                 throw new HttpError(401, "Не указан или неверен маркер либо ключ клиента");
             }
@@ -102,7 +100,12 @@ namespace DhGatewayStub
 
         protected override void MapRoutes()
         {
-            App.MapPost("/api/v1/auth/token", async ctx => await SignIn(ctx.Request.Headers["X-Client-Key"].ToString(), await JsonNode.ParseAsync(ctx.Request.Body)).ExecuteAsync(ctx));
+            App.MapPost("/api/v1/auth/token", async ctx =>
+            {
+                var body = await JsonNode.ParseAsync(ctx.Request.Body);
+                await SignIn(ctx.Request.Headers["X-Client-Key"].ToString(),
+                    users.FirstOrDefault(x => x.Login == body?["login"]?.ToString() && x.Password == body?["password"]?.ToString())).ExecuteAsync(ctx);
+            });
 
             const string box = "/api/v1/boxes/{boxId}";
             const string message = box + "/messages/{messageId}";
@@ -135,7 +138,7 @@ namespace DhGatewayStub
             Post(document + "/{action}", (q, u, body) =>
             {
                 var msg = FindMessage(u, q("messageId"));
-                DocumentAction(u, msg, FindDoc(msg, q("documentId")), q("action"), Parse(body));
+                DocumentAction(msg, FindDoc(msg, q("documentId")), q("action"), Parse(body));
                 return Results.Ok();
             });
             Post(document + "/{action}/generate", (q, u, body) =>
@@ -162,19 +165,6 @@ namespace DhGatewayStub
         }
 
         #region Members and access
-
-        private IResult SignIn(string clientKey, JsonNode body)
-        {
-            lock (this)
-            {
-                if (!apiClients.Contains(clientKey)) return Results.Text("Неизвестный ключ клиента", statusCode: 401);
-                var user = users.FirstOrDefault(x => x.Login == body?["login"]?.ToString() && x.Password == body?["password"]?.ToString());
-                if (user == null) return Results.Text("Неверный логин или пароль", statusCode: 401);
-                var token = Guid.NewGuid().ToString("N");
-                tokens[token] = user;
-                return Results.Text(token, "text/plain");
-            }
-        }
 
         private JsonNode FindMember(string edoParticipantId) =>
             members.FirstOrDefault(m => m["system"]["edoParticipantId"].ToString() == edoParticipantId) ?? throw new HttpError(404, $"Участник {edoParticipantId} не найден");
@@ -307,7 +297,6 @@ namespace DhGatewayStub
                     Signature = string.IsNullOrEmpty(signature) ? null : Convert.FromBase64String(signature),
                     CustomId = d["customId"]?.ToString(),
                     FileName = d["fileName"]?.ToString(),
-                    Comment = d["comment"]?.ToString(),
                     Status = d["needRecipientSignature"]?.GetValue<bool>() == true ? "SIGN_REQUIRED" : "PROCESSED",
                     Attributes = attributes.Count == 0 ? null : attributes
                 });
@@ -330,7 +319,7 @@ namespace DhGatewayStub
         /// <summary>
         /// Each action adds its signed document under the parent and may change the parent's status.
         /// </summary>
-        private void DocumentAction(User user, Msg msg, Doc doc, string action, JsonNode body)
+        private void DocumentAction(Msg msg, Doc doc, string action, JsonNode body)
         {
             string type;
             switch (action)
@@ -473,21 +462,9 @@ namespace DhGatewayStub
         private static byte[] Zip(Msg msg, string documentId)
         {
             var doc = FindDoc(msg, documentId);
-            using var ms = new MemoryStream();
-            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
-            {
-                void Add(string name, byte[] data)
-                {
-                    using var s = zip.CreateEntry(name).Open();
-                    s.Write(data);
-                }
-                foreach (var d in msg.Docs.Where(d => d == doc || d.ParentDocumentId == doc.DocumentId))
-                {
-                    Add(d.FileName ?? d.DocumentId, d.Content);
-                    if (d.Signature != null) Add((d.FileName ?? d.DocumentId) + ".sig", d.Signature);
-                }
-            }
-            return ms.ToArray();
+            return ZipOf(msg.Docs.Where(d => d == doc || d.ParentDocumentId == doc.DocumentId)
+                .SelectMany(d => new[] { (name: d.FileName ?? d.DocumentId, data: d.Content), (name: (d.FileName ?? d.DocumentId) + ".sig", data: d.Signature) })
+                .Where(entry => entry.data != null));
         }
 
         private XDocument Generate(User user, Msg msg, Doc doc, string action, JsonNode body)

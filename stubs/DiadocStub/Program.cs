@@ -2,7 +2,6 @@
 // It serves only what DiadocAdapter calls, on 127.0.0.1 at the port given as the first argument.
 // Organizations, boxes, departments, users, counteragent relations and document types come from
 // diadoc-seed.json; messages, entities, events, packets and shelf files are made by the calls.
-using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -29,7 +28,7 @@ namespace DiadocStub
     internal class Entity
     {
         public string EntityId = Guid.NewGuid().ToString(), EntityType = "Attachment", AttachmentType, ParentEntityId, FileName, PacketId;
-        public string CustomDocumentId, TypeNamedId, Function, Version, Comment, RecipientResponseStatus, SignerBoxId;
+        public string CustomDocumentId, TypeNamedId, Function, Version, RecipientResponseStatus, SignerBoxId;
         public bool IsDocument, NeedRecipientSignature;
         public byte[] Content = Array.Empty<byte>();
         public JsonArray Metadata = new();
@@ -68,9 +67,7 @@ namespace DiadocStub
         };
 
         private readonly JsonArray organizations, counteragents, documentTypes;
-        private readonly HashSet<string> apiClients;
         private readonly List<User> users = new();
-        private readonly Dictionary<string, User> tokens = new();
         private readonly Dictionary<string, Msg> messages = new();
         private readonly Dictionary<string, List<Evt>> events = new();
         private readonly Dictionary<string, SortedDictionary<int, byte[]>> shelfParts = new();
@@ -82,7 +79,7 @@ namespace DiadocStub
             organizations = seed["Organizations"].AsArray();
             counteragents = seed["Counteragents"].AsArray();
             documentTypes = seed["DocumentTypes"].AsArray();
-            apiClients = seed["ApiClients"].AsArray().Select(k => k.ToString()).ToHashSet();
+            ApiClients.UnionWith(seed["ApiClients"].AsArray().Select(k => k.ToString()));
             foreach (var u in seed["Users"].AsArray())
             {
                 users.Add(new User { Id = u["UserId"].ToString(), Login = u["Login"].ToString(), Password = u["Password"].ToString(), OrgId = u["OrgId"].ToString() });
@@ -92,7 +89,7 @@ namespace DiadocStub
         protected override User Authorize(HttpContext ctx)
         {
             var token = Regex.Match(ctx.Request.Headers.Authorization.ToString(), @"ddauth_token=(\S+)").Groups[1].Value;
-            return tokens.GetValueOrDefault(token) ?? throw new HttpError(401, "Не указан или неверен авторизационный маркер");
+            return UserOfToken(token) ?? throw new HttpError(401, "Не указан или неверен авторизационный маркер");
         }
 
         protected override void MapRoutes()
@@ -158,25 +155,9 @@ namespace DiadocStub
 
         #region Organizations and access
 
-        private IResult Authenticate(HttpContext ctx, JsonNode body)
-        {
-            var clientId = Regex.Match(ctx.Request.Headers.Authorization.ToString(), @"ddauth_api_client_id=(\S+)").Groups[1].Value;
-            lock (this)
-            {
-                if (!apiClients.Contains(clientId))
-                {
-                    return Results.Text("Неизвестный api-клиент", statusCode: 401);
-                }
-                var user = users.FirstOrDefault(x => x.Login == body?["login"]?.ToString() && x.Password == body?["password"]?.ToString());
-                if (user == null)
-                {
-                    return Results.Text("Неверный логин или пароль", statusCode: 401);
-                }
-                var token = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
-                tokens[token] = user;
-                return Results.Text(token, "text/plain");
-            }
-        }
+        private IResult Authenticate(HttpContext ctx, JsonNode body) => SignIn(
+            Regex.Match(ctx.Request.Headers.Authorization.ToString(), @"ddauth_api_client_id=(\S+)").Groups[1].Value,
+            users.FirstOrDefault(x => x.Login == body?["login"]?.ToString() && x.Password == body?["password"]?.ToString()));
 
         private JsonNode FindOrganization(Func<string, string> q)
         {
@@ -385,7 +366,6 @@ namespace DiadocStub
                     Content = content,
                     FileName = metadata.FirstOrDefault(m => m["Key"].ToString() == "FileName")?["Value"]?.ToString() ?? nameOnShelf,
                     CustomDocumentId = a["CustomDocumentId"]?.ToString(),
-                    Comment = a["Comment"]?.ToString(),
                     NeedRecipientSignature = needSignature,
                     RecipientResponseStatus = needSignature ? "WaitingForRecipientSignature" : "RecipientResponseStatusNotAcceptable",
                     Metadata = (JsonArray)metadata.DeepClone(),
@@ -549,22 +529,10 @@ namespace DiadocStub
         private string DocumentZip(User user, Msg msg, string documentId)
         {
             var doc = FindEntity(msg, documentId);
-            using var ms = new MemoryStream();
-            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
-            {
-                void Add(string name, byte[] data)
-                {
-                    using var s = zip.CreateEntry(name).Open();
-                    s.Write(data);
-                }
-                Add(doc.FileName ?? doc.EntityId, doc.Content);
-                foreach (var child in msg.Entities.Where(e => e.ParentEntityId == doc.EntityId))
-                {
-                    Add(child.EntityType == "Signature" ? $"{doc.FileName ?? doc.EntityId}.{child.EntityId}.sig" : child.FileName ?? child.EntityId, child.Content);
-                }
-            }
+            var entries = msg.Entities.Where(e => e.ParentEntityId == doc.EntityId).Select(child =>
+                (child.EntityType == "Signature" ? $"{doc.FileName ?? doc.EntityId}.{child.EntityId}.sig" : child.FileName ?? child.EntityId, child.Content));
             var name = $"{user.Id}/zip_{Guid.NewGuid()}.zip";
-            shelf[name] = ms.ToArray();
+            shelf[name] = ZipOf(entries.Prepend((doc.FileName ?? doc.EntityId, doc.Content)));
             return name;
         }
 
