@@ -99,7 +99,8 @@ namespace RalbeRa.Standard.EdmIntegration.AdapterFactory
         public AbstractEdmAdapter GetEdmAdapter(IEdmAdapterOptions options)
         {
             // A new adapter is built on every call. Adapters in the list from InitAdapters are not
-            // reused.
+            // reused, and an adapter from an earlier call is not returned for an unknown name.
+            edmAdapter = null;
             if (options.AdapterName == "DIADOC")
             {
                 edmAdapter = new DiadocAdapter(options);

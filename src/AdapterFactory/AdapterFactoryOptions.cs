@@ -36,6 +36,11 @@ namespace RalbeRa.Standard.EdmIntegration.AdapterFactory
         private string _fileName = "CommonEdmAdapter_Options.json";
 
         /// <summary>
+        /// One lock for every instance, so two saves never write the file at once.
+        /// </summary>
+        private static readonly object locker = new();
+
+        /// <summary>
         /// Список настроек адаптеров ЭДО
         /// </summary>
         [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
@@ -130,8 +135,8 @@ namespace RalbeRa.Standard.EdmIntegration.AdapterFactory
 
                     step = "Маппинг сохранённых настроек на текущий экземпляр";
                     // PopulateObject sets only the properties present in the JSON, and absent ones
-                    // keep their current values. An existing list is reused and the file's items
-                    // are added to it.
+                    // keep their current values. The adapter list is taken from the file alone.
+                    EdmAdapterOptionsList = new List<IEdmAdapterOptions>();
                     JsonConvert.PopulateObject(jOptions, this);
                 }
                 else
@@ -158,7 +163,6 @@ namespace RalbeRa.Standard.EdmIntegration.AdapterFactory
             _filePath = string.IsNullOrEmpty(fileOptionsPath) ? AppContext.BaseDirectory : fileOptionsPath;
             string fileFullName = Path.Combine(_filePath, _fileName);
 
-            object locker = new();
             step = "Блокировка";
             lock (locker)
             {

@@ -168,15 +168,12 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         public System.DateTime? DeliveryTimestamp
         {
             get => _deliveryTimestamp ?? new DateTime(DeliveryTimestampTicks);
-            // Assigning null does not clear the field. It freezes the value computed from
-            // DeliveryTimestampTicks at that moment, so later changes to the ticks are no longer
-            // seen. If a deserializer assigns null before it reads the ticks, the stored value
-            // stays DateTime.MinValue.
+            // Assigning null clears the stored value, so the ticks are read again.
             set
             {
                 if(!value.HasValue)
                 {
-                    _deliveryTimestamp = new DateTime(DeliveryTimestampTicks);
+                    _deliveryTimestamp = null;
                 }
                 else
                 {

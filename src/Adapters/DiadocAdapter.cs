@@ -756,15 +756,15 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 throw new Exception($"{title} > {step} > Ошибка: {response.StatusCode} {response.ReasonPhrase} {response.Content.ReadAsStringAsync().Result}");
             }
 
-            // A RetryAfter header means the print form is still being generated; its value is
+            // A Retry-After header means the print form is still being generated; its value is
             // handed to the caller in the exception data so the request can be repeated later.
-            if (response.Headers.Contains("RetryAfter"))
+            if (response.Headers.Contains("Retry-After"))
             {
                 throw new Exception("Печатная форма в процессе генерации. Время ожидания окончания генерации смотри в Data -> Retry-After")
                 {
                     Data =
                     {
-                        { "RetryAfter", response.Headers.Where(h => h.Key == "RetryAfter").First().Value }
+                        { "RetryAfter", response.Headers.Where(h => h.Key == "Retry-After").First().Value }
                     }
                 };
             }
@@ -811,13 +811,13 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
             // Generation of the archive also may still be in progress; only a header with a value
             // stops the download here.
-            if (response.Headers.Contains("RetryAfter") && response.Headers.Where(h => h.Key == "RetryAfter").First().Value != null)
+            if (response.Headers.Contains("Retry-After") && response.Headers.Where(h => h.Key == "Retry-After").First().Value != null)
             {
                 throw new Exception("Печатная форма в процессе генерации. Время ожидания окончания генерации смотри в Data -> Retry-After")
                 {
                     Data =
                     {
-                        { "RetryAfter", response.Headers.Where(h => h.Key == "RetryAfter").First().Value }
+                        { "RetryAfter", response.Headers.Where(h => h.Key == "Retry-After").First().Value }
                     }
                 };
             }
@@ -880,8 +880,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
             foreach (var document in message.Documents)
             {
-                // A failure on one document is logged and that document is left out, while the
-                // others are still sent.
+                // A failure on one document is logged and stops the sending of the whole message.
                 try
                 {
                     // Only types listed as formal or non-formal can be sent.
@@ -1108,6 +1107,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 catch (Exception e)
                 {
                     SimLogger?.LogError($"{title} > {step} > Ошибка: {e.Message}; Внутреняя ошибка: {e.InnerException?.Message}");
+                    throw;
                 }
             }
 
@@ -2191,8 +2191,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             string fileName = $"api_{Guid.NewGuid()}";
             string documentId = @"__userId__/"; 
             int partNumber = 0;
-            int attemptNumber = 1;
-            int maxAttemptNumber = 3;
             bool isLastPart = false;
 
             try
@@ -2235,12 +2233,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             }
             catch (Exception e)
             {
-                // The attempt counter only grows inside this catch, so an error here is swallowed
-                // on the first pass and the file name is still returned.
-                if (attemptNumber++ > maxAttemptNumber)
-                {
-                    throw new Exception($"Превышено количество попыток загрузить файл на полку: {maxAttemptNumber}", e);
-                }
+                throw new Exception("Не удалось загрузить файл на полку", e);
             }
 
             // The returned name is used by the caller as the signed content reference and as
@@ -2501,8 +2494,11 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             contentDoc.Load(xmlContentStream);
 
             XmlDeclaration declarationNode = contentDoc.CreateXmlDeclaration("1.0", "windows-1251", null);
-            // The first child is replaced on the assumption that it is the XML declaration.
-            contentDoc.ReplaceChild(declarationNode, contentDoc.FirstChild);
+            // An existing declaration is replaced; without one the declaration is put first.
+            if (contentDoc.FirstChild is XmlDeclaration)
+                contentDoc.ReplaceChild(declarationNode, contentDoc.FirstChild);
+            else
+                contentDoc.InsertBefore(declarationNode, contentDoc.FirstChild);
 
             // InnerXml is encoded in windows-1251 so the bytes match the declared encoding.
             return System.Text.Encoding.GetEncoding("windows-1251").GetBytes(contentDoc.InnerXml);

@@ -195,10 +195,9 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
     internal class ExtConfirmationattachment
     {
         /// <summary>
-        /// Reuses ExtAttachment, so a confirmation attachment nests a second Attachment and
-        /// Signature inside its own.
+        /// Same shape as the sender title attachment: the file entity and names.
         /// </summary>
-        public ExtAttachment Attachment { get; set; }
+        public ExtAttachmentContent Attachment { get; set; }
         public ExtSignature Signature { get; set; }
         public string ContentTypeId { get; set; }
     }

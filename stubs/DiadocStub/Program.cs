@@ -72,6 +72,7 @@ namespace DiadocStub
         private readonly Dictionary<string, List<Evt>> events = new();
         private readonly Dictionary<string, SortedDictionary<int, byte[]>> shelfParts = new();
         private readonly Dictionary<string, byte[]> shelf = new();
+        private readonly HashSet<string> generationStarted = new();
 
         public DiadocState(string seedPath)
         {
@@ -112,8 +113,8 @@ namespace DiadocStub
             Get("/V7/GetNewEvents", (q, u) => Json(GetNewEvents(OwnBox(u, q("boxId")), q("afterEventId"), q("limit"))));
             Get("/V5/GetMessage", (q, u) => Json(RenderMessage(q("boxId"), FindMessage(u, q("boxId"), q("messageId")))));
             Get("/V4/GetEntityContent", (q, u) => Results.Bytes(FindEntity(FindMessage(u, q("boxId"), q("messageId")), q("entityId")).Content));
-            Get("/GeneratePrintForm", (q, u) => Results.Text(PrintForm(q("boxId"), FindMessage(u, q("boxId"), q("messageId")), q("documentId")), "text/plain", Encoding.UTF8));
-            Get("/GenerateDocumentZip", (q, u) => Json(new JsonObject { ["ZipFileNameOnShelf"] = DocumentZip(u, FindMessage(u, q("boxId"), q("messageId")), q("documentId")) }));
+            Get("/GeneratePrintForm", (q, u) => Generated("print " + q("documentId"), Results.Text(PrintForm(q("boxId"), FindMessage(u, q("boxId"), q("messageId")), q("documentId")), "text/plain", Encoding.UTF8)));
+            Get("/GenerateDocumentZip", (q, u) => Generated("zip " + q("documentId"), Json(new JsonObject { ["ZipFileNameOnShelf"] = DocumentZip(u, FindMessage(u, q("boxId"), q("messageId")), q("documentId")) })));
             Get("/ShelfDownload", (q, u) => Results.Bytes(shelf.GetValueOrDefault(ShelfName(u, q("nameOnShelf"))) ?? throw new HttpError(404, "Нет файла на полке")));
             Post("/ShelfUpload", (q, u, body) => { ShelfUpload(u, q("nameOnShelf"), int.Parse(q("partIndex")), q("isLastPart") == "1", body); return Results.Ok(); });
             Post("/V3/PostMessage", (q, u, body) => Json(PostMessage(u, Parse(body))));
@@ -331,6 +332,7 @@ namespace DiadocStub
                     ["CounteragentBoxId"] = msg.FromBoxId == boxId ? msg.ToBoxId : msg.FromBoxId,
                     ["DocumentDirection"] = msg.FromBoxId == msg.ToBoxId ? "Internal" : msg.FromBoxId == boxId ? "Outbound" : "Inbound",
                     ["RecipientResponseStatus"] = e.RecipientResponseStatus,
+                    ["DeliveryTimestamp"] = null,
                     ["DeliveryTimestampTicks"] = msg.Ticks,
                     ["Metadata"] = e.Metadata.DeepClone()
                 };
@@ -500,6 +502,21 @@ namespace DiadocStub
                 if (parts.Keys.Count != partIndex + 1) throw new HttpError(400, $"Не все части файла {nameOnShelf} загружены");
                 shelf[name] = parts.Values.SelectMany(p => p).ToArray();
                 shelfParts.Remove(name);
+            }
+        }
+
+        /// <summary>
+        /// The first request for a print form or an archive starts its generation and gets an empty
+        /// reply with Retry-After; the next request gets the result.
+        /// </summary>
+        private IResult Generated(string key, IResult result) => generationStarted.Add(key) ? new RetryAfter() : result;
+
+        private sealed class RetryAfter : IResult
+        {
+            public Task ExecuteAsync(HttpContext ctx)
+            {
+                ctx.Response.Headers.RetryAfter = "1";
+                return Task.CompletedTask;
             }
         }
 

@@ -73,6 +73,7 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             Assert.Equal(2, adapter.GetCounterparties(DataModel.CounterpartyStatus.ACTIVE).Count);
             Assert.Same(options, factory.Options.EdmAdapterOptionsList.Single(o => o.AdapterName == "DHGATEWAY"));
             Assert.Equal(2, factory.Options.EdmAdapterOptionsList.Count);
+            Assert.Throws<Exception>(() => factory.GetEdmAdapter(new DhGatewayAdapterOptions { AdapterName = "OTHER" }));
         }
 
         [Fact]

@@ -64,6 +64,7 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             Assert.Equal(1200.5m, readAct.AdditionalAttributes.SumDoc);
             Assert.Equal(200.08m, readAct.AdditionalAttributes.SumVat);
             Assert.Equal(new DateTime(2026, 3, 15), readAct.AdditionalAttributes.DocumentDate);
+            Assert.InRange(readAct.DeliveryTimestamp.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
             Assert.Equal(5000m, adapter.GetDocument(sent.MessageId, sent.Documents[2].DocumentId).AdditionalAttributes.SumDoc);
             Assert.Contains(message.Documents, d => d.DocumentType == DocumentType.OTHER && d.ParentDocumentId == sent.Documents[0].DocumentId);
         }
@@ -74,6 +75,18 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             Assert.ThrowsAny<Exception>(() => Send());
             Assert.ThrowsAny<Exception>(() => Send(Stand.Doc(DocumentType.RECEIPT, "квитанция", "r")));
             Assert.ThrowsAny<Exception>(() => adapter.SendMessage(new Message { Documents = new List<Document> { Stand.Doc(DocumentType.UPD_820, "x") } }));
+            Assert.ThrowsAny<Exception>(() => Send(Stand.Doc(DocumentType.UPD_820, "<УПД/>", "upd-1"), Stand.Doc(DocumentType.RECEIPT, "квитанция", "r")));
+            Assert.ThrowsAny<Exception>(() => adapter.GetLastEventId());
+        }
+
+        [Fact]
+        public async Task FailedShelfUploadIsReported()
+        {
+            var message = new Message { Counterparty = RecipientCounterparty(), Documents = new List<Document> { Stand.Doc(DocumentType.UPD_820, "<УПД/>") } };
+            await stand.DisposeAsync();
+
+            var error = Assert.ThrowsAny<Exception>(() => adapter.SendMessage(message));
+            Assert.Contains("Не удалось загрузить файл на полку", error.ToString());
         }
 
         [Fact]
@@ -82,6 +95,10 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             var (messageId, documentId) = SendOne();
 
             Assert.Equal("<Файл>УПД</Файл>", Stand.Text(adapter.GetDocumentContent(messageId, documentId)));
+            foreach (var generate in new Func<MemoryStream>[] { () => adapter.GetPrintform(messageId, documentId), () => adapter.GetEdmZip(messageId, documentId) })
+            {
+                Assert.True(Assert.ThrowsAny<Exception>(generate).Data.Contains("RetryAfter"));
+            }
             Assert.Contains(documentId, Stand.Text(adapter.GetPrintform(messageId, documentId)));
             using var zip = new ZipArchive(adapter.GetEdmZip(messageId, documentId));
             Assert.Equal("<Файл>УПД</Файл>", new StreamReader(zip.Entries[0].Open()).ReadToEnd());
@@ -100,6 +117,18 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             Assert.Equal(DocumentStatus.PROCESSED, recipient.GetDocument(messageId, documentId).DocumentStatus);
             var patch = adapter.GetMessages(adapter.GetMessages("", 1).MessageList[0].EventId, 5).MessageList.Single();
             Assert.Equal(DocumentType.OTHER, patch.Documents.Single().DocumentType);
+        }
+
+        [Fact]
+        public void XmlWithoutDeclarationIsSentWhole()
+        {
+            var (messageId, documentId) = SendOne();
+            var recipient = Recipient();
+
+            recipient.SendReceipt(messageId, documentId, Convert.ToBase64String("<Receipt Number=\"7\"/>"u8.ToArray()), Convert.ToBase64String("s"u8.ToArray()));
+
+            var receipt = recipient.GetMessage(messageId).Documents.Single(d => d.DocumentType == DocumentType.RECEIPT);
+            Assert.Contains("<Receipt Number=\"7\" />", Stand.Text(recipient.GetDocumentContent(messageId, receipt.DocumentId)));
         }
 
         [Fact]
