@@ -86,5 +86,22 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
             }
             Assert.Equal(DocumentStatus.PROCESSED, documents.First(d => d.DocumentId == documentId).DocumentStatus);
         }
+
+        [Fact]
+        public void EditPacketJoinsMessagesIntoOnePacket()
+        {
+            var first = SendOne();
+            var second = SendOne(DocumentType.NONFORMALIZED);
+            Assert.Equal(new[] { first.messageId }, adapter.GetPacket(first.messageId));
+
+            adapter.EditPacket(new EditPacketRequest
+            {
+                MessageId = first.messageId,
+                DocumentId = first.documentId,
+                AddDocuments = { new DocumentEditPacketRequest { MessageId = second.messageId, DocumentId = second.documentId } }
+            });
+
+            Assert.Equal(new HashSet<string> { first.messageId, second.messageId }, adapter.GetPacket(second.messageId));
+        }
     }
 }

@@ -120,25 +120,18 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
         }
 
         [Fact]
-        public void EditPacketJoinsAndAddsDocuments()
+        public void EditPacketAddsAFileToTheMessage()
         {
-            var first = SendOne();
-            var second = SendOne(DocumentType.NONFORMALIZED);
-            Assert.Equal(new[] { first.messageId }, adapter.GetPacket(first.messageId));
+            var (messageId, documentId) = SendOne();
 
             adapter.EditPacket(new EditPacketRequest
             {
-                MessageId = first.messageId,
-                DocumentId = first.documentId,
-                AddDocuments =
-                {
-                    new DocumentEditPacketRequest { MessageId = second.messageId, DocumentId = second.documentId },
-                    new DocumentEditPacketRequest { FileName = "приложение.txt", Content = "приложение"u8.ToArray() }
-                }
+                MessageId = messageId,
+                DocumentId = documentId,
+                AddDocuments = { new DocumentEditPacketRequest { FileName = "приложение.txt", Content = "приложение"u8.ToArray() } }
             });
 
-            Assert.Equal(new HashSet<string> { first.messageId, second.messageId }, adapter.GetPacket(second.messageId));
-            Assert.Contains(adapter.GetMessage(first.messageId).Documents, d => d.FileName == "приложение.txt");
+            Assert.Contains(adapter.GetMessage(messageId).Documents, d => d.FileName == "приложение.txt");
         }
 
         [Fact]

@@ -172,23 +172,6 @@ namespace RalbeRa.Standard.EdmIntegration.Tests
         }
 
         [Fact]
-        public void EditPacketJoinsMessagesIntoOnePacket()
-        {
-            var first = SendOne();
-            var second = SendOne(DocumentType.NONFORMALIZED);
-            Assert.Equal(new[] { first.messageId }, adapter.GetPacket(first.messageId));
-
-            adapter.EditPacket(new EditPacketRequest
-            {
-                MessageId = first.messageId,
-                DocumentId = first.documentId,
-                AddDocuments = { new DocumentEditPacketRequest { MessageId = second.messageId, DocumentId = second.documentId } }
-            });
-
-            Assert.Equal(new HashSet<string> { first.messageId, second.messageId }, adapter.GetPacket(second.messageId));
-        }
-
-        [Fact]
         public void CounterpartiesAllAndByStatus()
         {
             Assert.Equal(3, adapter.GetCounterparties().Count);
