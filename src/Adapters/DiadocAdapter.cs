@@ -95,7 +95,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                     myOrganization = GetOrganizationByBoxId(options.BoxId);
 
                 // The document types are loaded once here and later used to find title schemas.
-                GetDocuemtnTypes();
+                GetDocumentTypes();
             }
             catch (Exception e)
             {
@@ -202,7 +202,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             {
                 var messages = new Messages();
 
-                int? tCount = null;
+                int? limit = null;
 
                 {
                 step = "Запрос";
@@ -218,18 +218,18 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                     do
                     {
                         // The limit is only set when the remaining count is 100 or less; above
-                        // that tLimit stays unset and the query sends an empty limit, leaving the
+                        // that it stays unset and the query sends an empty limit, leaving the
                         // page size to the service.
                         if (count <= 100)
                         {
-                            tCount = count;
+                            limit = count;
                         }
 
                         var req = new HttpRequestMessage();
                         req.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                         req.Headers.Add("Authorization", "DiadocAuth ddauth_api_client_id=" + options.ApiKey + " ddauth_token=" + AuthToken);
                         req.RequestUri = new Uri($"{options.ApiUrl}/V7/GetNewEvents" +
-                            $"?boxId={options.BoxId}&afterEventId={fromEventId}&limit={tCount}");
+                            $"?boxId={options.BoxId}&afterEventId={fromEventId}&limit={limit}");
                         req.Method = HttpMethod.Get;
 
                         var response = _httpClient.Send(req);
@@ -1951,15 +1951,15 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             request.RequestUri = new Uri(options.ApiUrl + "/V3/Authenticate?type=password");
             request.Method = HttpMethod.Post;
 
-            var req = _httpClient.Send(request);
+            var response = _httpClient.Send(request);
 
-            if (!req.IsSuccessStatusCode)
+            if (!response.IsSuccessStatusCode)
             {
-                throw new Exception($"Ошибка получения авторизационного маркера: {req.StatusCode} {req.ReasonPhrase} {req.Content.ReadAsStringAsync().Result}");
+                throw new Exception($"Ошибка получения авторизационного маркера: {response.StatusCode} {response.ReasonPhrase} {response.Content.ReadAsStringAsync().Result}");
             }
 
             // The whole response body is taken as the token.
-            AuthToken = req.Content.ReadAsStringAsync().Result;
+            AuthToken = response.Content.ReadAsStringAsync().Result;
 
             return !String.IsNullOrEmpty(AuthToken);
         }
@@ -1984,9 +1984,9 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             req.RequestUri = new Uri(options.ApiUrl + "/V3/PostMessagePatch");
             req.Method = HttpMethod.Post;
 
-            var patchObj = JObject.FromObject(messagePatchToPost).ToString();
+            var serializedPatch = JObject.FromObject(messagePatchToPost).ToString();
 
-            req.Content = new StringContent(patchObj, Encoding.UTF8, "application/json");
+            req.Content = new StringContent(serializedPatch, Encoding.UTF8, "application/json");
 
             var response = _httpClient.Send(req);
             if (!response.IsSuccessStatusCode)
@@ -2017,7 +2017,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <returns>Титул УПД</returns>
         private byte[] CreateUtdUsercontract(Signer signer, string reason, string url)
         {
-            var titleStream = new ExtUniversalTransferDocumentBuyerTitle()
+            var titleXml = new ExtUniversalTransferDocumentBuyerTitle()
             {
                 AcceptanceDate = DateTime.Now.ToShortDateString(),
                 OperationContent = reason,
@@ -2026,7 +2026,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                     TotalCode = 1
                 },
                 DocumentCreator = string.IsNullOrEmpty(myOrganization.Business.FullName) ? myOrganization.Business.ShortName : myOrganization.Business.FullName,
-                Signers = new ExtExtUniversalTransferDocumentBuyerTitleSigners()
+                Signers = new ExtUniversalTransferDocumentBuyerTitleSigners()
                 {
                     SignerDetails = new ExtUniversalTransferDocumentBuyerTitleSignersSignerDetails()
                     {
@@ -2045,14 +2045,14 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             }.SerializeToXml();
 
             var titleDoc = new XmlDocument();
-            using (var ms = new MemoryStream(titleStream))
+            using (var ms = new MemoryStream(titleXml))
             {
                 // Loading the XML only checks that the serialized title is well-formed; the bytes
                 // returned are the ones serialized.
                 titleDoc.Load(ms);
             }
 
-            return titleStream;
+            return titleXml;
         }
 
         /// <summary>
@@ -2065,7 +2065,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         private byte[] CreateUcdUsercontract(Signer signer, string reason, string url)
         {
 
-            var titleStream = new ExtUniversalCorrectionDocumentBuyerTitle()
+            var titleXml = new ExtUniversalCorrectionDocumentBuyerTitle()
             {
                 AcceptanceDate = DateTime.Now.ToShortDateString(),
                 DocumentCreator = string.IsNullOrEmpty(myOrganization.Business.FullName) ? myOrganization.Business.ShortName : myOrganization.Business.FullName,
@@ -2089,13 +2089,13 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             }.SerializeToXml();
 
             var titleDoc = new XmlDocument();
-            using (var ms = new MemoryStream(titleStream))
+            using (var ms = new MemoryStream(titleXml))
             {
                 // Loading the XML only checks that the serialized title is well-formed.
                 titleDoc.Load(ms);
             }
 
-            return titleStream;
+            return titleXml;
         }
 
         /// <summary>
@@ -2189,7 +2189,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             int chunkSize = 1024 * 512; 
             // A new GUID per call keeps every uploaded file under its own name on the shelf.
             string fileName = $"api_{Guid.NewGuid()}";
-            string documentId = @"__userId__/"; 
+            string shelfFolder = @"__userId__/"; 
             int partNumber = 0;
             bool isLastPart = false;
 
@@ -2217,7 +2217,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                     var lastPartParameter = "&isLastPart=" + (isLastPart ? "1" : "0");
                     // partIndex starts at 0 and grows by one per request, so the parts of one file
                     // arrive numbered in order under the same nameOnShelf.
-                    var path = $"/ShelfUpload?nameOnShelf={documentId}{fileName}&partIndex={partNumber++}{lastPartParameter}";
+                    var path = $"/ShelfUpload?nameOnShelf={shelfFolder}{fileName}&partIndex={partNumber++}{lastPartParameter}";
                     req.RequestUri = new Uri(options.ApiUrl + path);
                     req.Method = HttpMethod.Post;
 
@@ -2241,7 +2241,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             return fileName;
         }
 
-        private void GetDocuemtnTypes()
+        private void GetDocumentTypes()
         {
             string title = string.Empty;
             string step = string.Empty;

@@ -571,7 +571,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// Signers and ContentOperCode are child elements; a null one is left out of the XML rather
         /// than written empty.
         /// </summary>
-        public ExtExtUniversalTransferDocumentBuyerTitleSigners Signers { get; set; }
+        public ExtUniversalTransferDocumentBuyerTitleSigners Signers { get; set; }
 
         public ExtUniversalTransferDocumentBuyerTitleContentOperCode ContentOperCode { get; set; }
 
@@ -592,7 +592,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         public string AcceptanceDate { get; set; }
     }
 
-    public class ExtExtUniversalTransferDocumentBuyerTitleSigners
+    public class ExtUniversalTransferDocumentBuyerTitleSigners
     {
         public ExtUniversalTransferDocumentBuyerTitleSignersSignerDetails SignerDetails { get; set; }
     }
