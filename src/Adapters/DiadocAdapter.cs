@@ -388,7 +388,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
             // An empty or all-zero PacketId means the entity is not in a packet; the first entity
             // with a real PacketId decides the packet.
-            var packetId = message.Entities?.Where(e => !string.IsNullOrEmpty(e.PacketId) && e.PacketId != "00000000-0000-0000-0000-000000000000")?.FirstOrDefault()?.PacketId ?? "";
+            var packetId = message.Entities?.Where(e => !string.IsNullOrEmpty(e.PacketId) && e.PacketId != Guid.Empty.ToString())?.FirstOrDefault()?.PacketId ?? "";
 
             // A message outside any packet forms a packet of its own.
             if (string.IsNullOrEmpty(packetId))
@@ -2023,7 +2023,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 OperationContent = reason,
                 ContentOperCode = new ExtUniversalTransferDocumentBuyerTitleContentOperCode()
                 {
-                    TotalCode = 1
+                    TotalCode = (byte)ExtUniversalTransferDocumentBuyerTitleContentOperCodeTotalCode.Accepted
                 },
                 DocumentCreator = string.IsNullOrEmpty(myOrganization.Business.FullName) ? myOrganization.Business.ShortName : myOrganization.Business.FullName,
                 Signers = new ExtUniversalTransferDocumentBuyerTitleSigners()
@@ -2031,14 +2031,14 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                     SignerDetails = new ExtUniversalTransferDocumentBuyerTitleSignersSignerDetails()
                     {
                         Inn = ulong.Parse(signer.Inn),
-                        SignerType = 1,
+                        SignerType = (byte)ExtSignerType.LegalEntity,
                         FirstName = signer.FirstName,
                         LastName = signer.Surname,
                         MiddleName = signer.Patronymic,
                         Position = signer.Position,
                         SignerOrganizationName = string.IsNullOrEmpty(myOrganization.Business.FullName) ? myOrganization.Business.ShortName : myOrganization.Business.FullName,
-                        SignerPowers = 2,
-                        SignerStatus = 5,
+                        SignerPowers = (byte)ExtSignerBuyerTitlePowers.MadeAndSignOperation,
+                        SignerStatus = (byte)ExtSignerStatus.BuyerEmployee,
                         SignerPowersBase = "Должностные обязанности"
                     }
                 }
@@ -2075,14 +2075,14 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                     SignerDetails = new ExtUniversalCorrectionDocumentBuyerTitleSignersSignerDetails()
                     {
                         Inn = ulong.Parse(signer.Inn),
-                        SignerType = 1,
+                        SignerType = (byte)ExtSignerType.LegalEntity,
                         FirstName = signer.FirstName,
                         LastName = signer.Surname,
                         MiddleName = signer.Patronymic,
                         Position = signer.Position,
                         SignerOrganizationName = string.IsNullOrEmpty(myOrganization.Business.FullName) ? myOrganization.Business.ShortName : myOrganization.Business.FullName,
-                        SignerPowers = 0,
-                        SignerStatus = 5,
+                        SignerPowers = (byte)ExtSignerCorrectionSignerPowers.InvoiceSigner,
+                        SignerStatus = (byte)ExtSignerStatus.BuyerEmployee,
                         SignerPowersBase = "Должностные обязанности"
                     }
                 }
