@@ -169,17 +169,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         {
             get => _deliveryTimestamp ?? new DateTime(DeliveryTimestampTicks);
             // Assigning null clears the stored value, so the ticks are read again.
-            set
-            {
-                if(!value.HasValue)
-                {
-                    _deliveryTimestamp = null;
-                }
-                else
-                {
-                    _deliveryTimestamp = value;
-                }
-            }
+            set => _deliveryTimestamp = value;
         }
         private System.DateTime? _deliveryTimestamp;
         public string DepartmentId { get; set; }

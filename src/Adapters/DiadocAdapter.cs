@@ -308,9 +308,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
                 var extMessage = JObject.Parse(jvalue).ToObject<ExtMessage>() ?? throw new Exception("Не удалось распарсить сообщение.");
 
-                var message = ParseMessage(extMessage);
-
-                return message;
+                return ParseMessage(extMessage);
             }
             catch (Exception e)
             {
@@ -548,9 +546,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
             var organization = JObject.Parse(jvalue).ToObject<ExtOrganization>() ?? throw new Exception("Не удалось распарсить данные об организации. Пусто");
 
-            var resultOrganization = ParseOrganization(organization);
-
-            return resultOrganization;
+            return ParseOrganization(organization);
         }
 
         /// <summary>
@@ -659,9 +655,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <returns>Подразделение</returns>
         public override Department GetDepartment(string departmentId, string? counterpartyId = null)
         {
-            string title = string.Empty;
-            string step = string.Empty;
-
             if (counterpartyId == null)
             {
                 counterpartyId = myOrganization.System.OrgId;
@@ -1169,9 +1162,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <param name="signature">Подпись документа</param>
         public override void SendAcceptance(string messageId, string documentId, string signature)
         {
-            string title = string.Empty;
-            string step = string.Empty;
-
             var acceptance = new ExtDocumentSignature()
             {
                 ParentEntityId = documentId,
@@ -1197,9 +1187,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <param name="clarificationType">Тип уточнения (Отказ/Требует уточнения)</param>
         public override void SendClarification(string messageId, string documentId, string content, string signature, ClarificationType clarificationType = ClarificationType.CLARIFICATION)
         {
-            string title = string.Empty;
-            string step = string.Empty;
-
             var patchObj = new ExtMessagePatchToPost
             {
                 MessageId = messageId,
@@ -1255,9 +1242,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <param name="signature">Подпись квитанции</param>
         public override void SendReceipt(string messageId, string documentId, string content, string signature)
         {
-            string title = string.Empty;
-            string step = string.Empty;
-
             var contentWin1251 = GetXmlContentAsWin1251(new MemoryStream(Convert.FromBase64String(content)));
             if (contentWin1251 == null)
             {
@@ -1293,9 +1277,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <param name="signature">Подпись запроса на аннулирование</param>
         public override void SendRevocation(string messageId, string documentId, string content, string signature)
         {
-            string title = string.Empty;
-            string step = string.Empty;
-
             var contentWin1251 = GetXmlContentAsWin1251(new MemoryStream(Convert.FromBase64String(content)));
             if (contentWin1251 == null)
             {
@@ -1331,9 +1312,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <param name="signature">Подпись титула</param>
         public override void SendTitle(string messageId, string documentId, string content, string signature)
         {
-            string title = string.Empty;
-            string step = string.Empty;
-
             var contentWin1251 = GetXmlContentAsWin1251(new MemoryStream(Convert.FromBase64String(content)));
             if (contentWin1251 == null)
             {
@@ -1398,9 +1376,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <param name="editPacketRequest">Запрос на изменение пакета документов</param>
         public override void EditPacket(EditPacketRequest editPacketRequest)
         {
-            string title = string.Empty;
-            string step = string.Empty;
-
             var patchObj = new ExtMessagePatchToPost
             {
                 MessageId = editPacketRequest.MessageId,
@@ -2005,7 +1980,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
             // The answer is parsed only to make sure it is a message; parsing also looks up the
             // counterparty.
-            var sentMessage = ParseMessage(extSentMessage);
+            ParseMessage(extSentMessage);
         }
 
         /// <summary>
@@ -2306,7 +2281,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
             {
                 MessageId = string.IsNullOrEmpty(extMessage.MessageId.ToString())
                     ? throw new Exception("Не удалось получить идентификатор сообщения. Пусто")
-                    : (string?)extMessage.MessageId.ToString()
+                    : extMessage.MessageId.ToString()
             };
 
             // The counterparty is the other side of the message: the recipient for messages this
@@ -2365,7 +2340,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 contractTotalPrice = null;
             }
 
-            var additionalAttributes = new AdditionalAttributes
+            return new AdditionalAttributes
             {
                 SumVat = metadataItems.FirstOrDefault(mi => mi.Key == "TotalVat")?.Value == null ? null : decimal.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "TotalVat")?.Value, CultureInfo.InvariantCulture),
                 SumDoc = totalSum,
@@ -2377,8 +2352,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 Grounds = metadataItems.FirstOrDefault(mi => mi.Key == "Grounds")?.Value,
                 CurrencyCode = metadataItems.FirstOrDefault(mi => mi.Key == "CurrencyCode")?.Value == null ? null : int.Parse(metadataItems.FirstOrDefault(mi => mi.Key == "CurrencyCode")?.Value)
             };
-
-            return additionalAttributes;
         }
 
         /// <summary>
@@ -2392,8 +2365,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
             foreach (var entity in entities)
             {
-                var document = ParseEntity(entity);
-                resultDocuments.Add(document);
+                resultDocuments.Add(ParseEntity(entity));
             }
 
             return resultDocuments;
@@ -2442,7 +2414,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <returns>Внутренняя сущность контрагента</returns>
         private Counterparty ParseOrganization(ExtOrganization organization)
         {
-            var counterparty = new Counterparty
+            return new Counterparty
             {
                 System = new DataModel.System
                 {
@@ -2458,8 +2430,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                     Kpp = long.Parse(!string.IsNullOrEmpty(organization.Kpp) ? organization.Kpp : "0")
                 }
             };
-
-            return counterparty;
         }
 
         /// <summary>
@@ -2469,7 +2439,7 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
         /// <returns>Сущность внутреннего подразделения</returns>
         private Department ParseDepartment(ExtDepartment department)
         {
-            var object_department = new Department
+            return new Department
             {
                 Id = department.DepartmentId,
                 ParentId = department.ParentDepartmentId,
@@ -2477,8 +2447,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 ShortName = department?.Abbreviation,
                 Kpp = !string.IsNullOrEmpty(department?.Kpp) ? long.Parse(department.Kpp) : null
             };
-
-            return object_department;
         }
 
         #endregion
