@@ -90,9 +90,9 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
                 InitAuthToken();
 
                 SimLogger?.LogDebug(step = $"Получение информации о текущей организации по ящику {options.BoxId}");
-                    // The organization of this box is kept for later use: it names the sender side
-                    // of messages and the document creator in titles.
-                    myOrganization = GetOrganizationByBoxId(options.BoxId);
+                // The organization of this box is kept for later use: it names the sender side
+                // of messages and the document creator in titles.
+                myOrganization = GetOrganizationByBoxId(options.BoxId);
 
                 // The document types are loaded once here and later used to find title schemas.
                 GetDocumentTypes();
@@ -204,7 +204,6 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
                 int? limit = null;
 
-                {
                 step = "Запрос";
 
                 SimLogger?.LogDebug(step);
@@ -213,53 +212,51 @@ namespace RalbeRa.Standard.EdmIntegration.Adapters
 
                 ExtEvents extEvents = new ExtEvents();
 
-                    // Events are gathered page by page before any of them is parsed, so a failed
-                    // parse of one event loses the whole batch.
-                    do
+                // Events are gathered page by page before any of them is parsed, so a failed
+                // parse of one event loses the whole batch.
+                do
+                {
+                    // The limit is only set when the remaining count is 100 or less; above
+                    // that it stays unset and the query sends an empty limit, leaving the
+                    // page size to the service.
+                    if (count <= 100)
                     {
-                        // The limit is only set when the remaining count is 100 or less; above
-                        // that it stays unset and the query sends an empty limit, leaving the
-                        // page size to the service.
-                        if (count <= 100)
-                        {
-                            limit = count;
-                        }
+                        limit = count;
+                    }
 
-                        var req = new HttpRequestMessage();
-                        req.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-                        req.Headers.Add("Authorization", "DiadocAuth ddauth_api_client_id=" + options.ApiKey + " ddauth_token=" + AuthToken);
-                        req.RequestUri = new Uri($"{options.ApiUrl}/V7/GetNewEvents" +
-                            $"?boxId={options.BoxId}&afterEventId={fromEventId}&limit={limit}");
-                        req.Method = HttpMethod.Get;
+                    var req = new HttpRequestMessage();
+                    req.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
+                    req.Headers.Add("Authorization", "DiadocAuth ddauth_api_client_id=" + options.ApiKey + " ddauth_token=" + AuthToken);
+                    req.RequestUri = new Uri($"{options.ApiUrl}/V7/GetNewEvents" +
+                        $"?boxId={options.BoxId}&afterEventId={fromEventId}&limit={limit}");
+                    req.Method = HttpMethod.Get;
 
-                        var response = _httpClient.Send(req);
-                        if (!response.IsSuccessStatusCode)
-                        {
-                            throw new Exception($"{title} > {step} > Ошибка: {response.StatusCode} {response.ReasonPhrase} {response.Content.ReadAsStringAsync().Result}");
-                        }
+                    var response = _httpClient.Send(req);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        throw new Exception($"{title} > {step} > Ошибка: {response.StatusCode} {response.ReasonPhrase} {response.Content.ReadAsStringAsync().Result}");
+                    }
 
-                        var jvalue = response.Content.ReadAsStringAsync().Result;
+                    var jvalue = response.Content.ReadAsStringAsync().Result;
 
-                        if (string.IsNullOrEmpty(jvalue) || jvalue == "[]")
-                        {
-                            throw new Exception("Не удалось получить список событий. Пусто");
-                        }
+                    if (string.IsNullOrEmpty(jvalue) || jvalue == "[]")
+                    {
+                        throw new Exception("Не удалось получить список событий. Пусто");
+                    }
 
-                        extEvents = JObject.Parse(jvalue).ToObject<ExtEvents>() ?? throw new Exception("Не удалось получить список событий. Пусто");
-                        extEventsList.AddRange(extEvents.Events.ToList());
-                        // Paging cursor: the next request continues after the last event received;
-                        // an empty page leaves it empty and ends the loop.
-                        fromEventId = extEvents.Events.LastOrDefault()?.EventId ?? "";
-                        // The requested total shrinks by what arrived, so the loop stops once
-                        // count events have been collected or the service has no more.
-                        count -= extEvents.Events.ToList().Count;
+                    extEvents = JObject.Parse(jvalue).ToObject<ExtEvents>() ?? throw new Exception("Не удалось получить список событий. Пусто");
+                    extEventsList.AddRange(extEvents.Events.ToList());
+                    // Paging cursor: the next request continues after the last event received;
+                    // an empty page leaves it empty and ends the loop.
+                    fromEventId = extEvents.Events.LastOrDefault()?.EventId ?? "";
+                    // The requested total shrinks by what arrived, so the loop stops once
+                    // count events have been collected or the service has no more.
+                    count -= extEvents.Events.ToList().Count;
 
-                    } while (!string.IsNullOrEmpty(fromEventId) && count > 0);
-                    foreach (var item in extEventsList)
+                } while (!string.IsNullOrEmpty(fromEventId) && count > 0);
+                foreach (var item in extEventsList)
                 {
                     messages.MessageList.Add(ParseEvent(item));
-                }
-
                 }
 
                 return messages;
